@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace Alletia;
+
+sealed partial class MainWindow : Window
+{
+}
