@@ -38,7 +38,7 @@ sealed class GuideRow : FrameworkElement
 
     /// <summary>Selection is one per grid, not per row — otherwise scrolling the selected row off screen
     /// would leave its programme lit once a row is recycled into view again.</summary>
-    public static (Channel, Prog) Selected;
+    public static (Channel Ch, Prog Pr) Selected;
     /// <summary>
     /// Called on a left click with the programme under the pointer, which may be null. The flag is
     /// true on a double click.

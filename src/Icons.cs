@@ -14,6 +14,7 @@ namespace Alletia;
 static class Icons
 {
     public const string Play = "M8,5v14l11,-7z";
+    public const string Hervat = "M4,5h3v14h-3zM10,5v14l11,-7z";
     public const string Download = "M12,4v11M7,10l5,5l5,-5M5,20h14";
     public const string Record = "M12,6.5a5.5,5.5 0 1,1 0,11a5.5,5.5 0 1,1 0,-11z";
     public const string Star = "M12,3l2.8,5.7l6.2,0.9l-4.5,4.4l1.1,6.2l-5.6,-2.9l-5.6,2.9l1.1,-6.2l-4.5,-4.4l6.2,-0.9z";
@@ -63,7 +64,7 @@ static class Icons
     /// followed by a colon or dash.</summary>
     static readonly Regex LabelRx = new(@"^[^\p{L}\p{N}]*(?:(\p{Lu}{2,6})\s*[\]┃|]+|(\p{Lu}{2})\s*[:-]+\s)[\s┃|:\]-]*");
 
-    public static (string Tag, string Remainder) Label(string name)
+    public static (string Tag, string Label) Label(string name)
     {
         var m = LabelRx.Match(name);
         // A name made only of a tag is returned unchanged with no tag, so the remainder is never

@@ -109,13 +109,25 @@ sealed partial class MainWindow : Window
         if (v.Type == "m") Action("Downloaden", () => Save(v), false, "M12,4v11M7,10l5,5l5,-5M5,20h14");
         Action(store.MyList.Contains(v.Type + ":" + v.Sid) ? "✓ Mijn lijst" : "+ Mijn lijst", () =>
         {
-            if (store.MyList.Contains(v.Type + ":" + v.Sid)) store.MyList.Remove(v.Type + ":" + v.Sid); else store.MyList.Add(v.Type + ":" + v.Sid);
+            store.SetMyList(v.Type + ":" + v.Sid, !store.MyList.Contains(v.Type + ":" + v.Sid));
             store.Save();
             // Redrawing the whole page is what flips the button text between "✓" and "+".
             ShowDetail(v);
         }, false, null);
 
         Page(new ScrollViewer { Content = bodyStack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+
+        // A watched episode of this series: episode keys carry the series id in their Position.
+        bool InSeries(KeyValuePair<string, Position> p) => p.Key.StartsWith("e:") && p.Value.Type == "s" && p.Value.Sid == v.Sid;
+
+        // One button in the row under the backdrop, with an icon in front of the text when given.
+        void Action(string text, Action go, bool primary, string? icon)
+        {
+            var b = new Button { Content = icon == null ? text : (object)Icons.With(icon, text, icon == Icons.Play), Margin = new Thickness(0, 0, 10, 0) };
+            if (primary) b.Style = (Style)FindResource("Primary");
+            b.Click += (_, _) => go();
+            buttons.Children.Add(b);
+        }
     }
 
     Grid Columns(FrameworkElement left, UIElement right, string key, double width)
@@ -174,7 +186,7 @@ sealed partial class MainWindow : Window
                 var info = Stack(Label($"S{e.Season} A{e.Num}  {e.Title}"),
                     Text(e.Plot, 12, "Steen", 2, 520),
                     Text((e.Length > 0 ? $"{e.Length} min" : "") + (fill > 0.97 ? "  ·  gezien" : fill > 0.02 ? "  ·  ▶ hervatten" : ""), 12, "Steen", 4, 520), bar);
-                ItemRow(() => Play(v, e, false), e.Icon, store.Resume(key) > 0 ? Icons.Hervat : Icons.Play, info, null,
+                ItemRow(() => Play(v, e, false), e.Image, store.Resume(key) > 0 ? Icons.Hervat : Icons.Play, info, null,
                     "Deze aflevering bekijken", () => Save(v, e));
             }
         };
@@ -183,6 +195,36 @@ sealed partial class MainWindow : Window
         // line.
         pick.SelectedIndex = Math.Max(0, seasons.IndexOf(season));
         return Stack(pick, list);
+
+        // One episode: play button, still, the episode's text, and a download button at the end.
+        void ItemRow(Action play, string image, string icon, UIElement info, UIElement? extra, string tip, Action save)
+        {
+            var row = new Grid { Margin = new Thickness(0, 0, 0, 16) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            row.ColumnDefinitions.Add(new ColumnDefinition());
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var go = new Button { Content = Icons.Icon(icon, 24, true), ToolTip = tip, Padding = new Thickness(10), Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Top };
+            go.Click += (_, _) => play();
+            row.Children.Add(go);
+            if (Uri.TryCreate(image, UriKind.Absolute, out var img) && (img.Scheme == "http" || img.Scheme == "https"))
+            {
+                var still = new Border { Width = 160, Height = 90, CornerRadius = new CornerRadius(8), Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Top,
+                                         Background = new ImageBrush(new BitmapImage(img)) { Stretch = Stretch.UniformToFill } };
+                Grid.SetColumn(still, 1);
+                row.Children.Add(still);
+            }
+            Grid.SetColumn(info, 2);
+            row.Children.Add(info);
+            var end = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top, Margin = new Thickness(14, 0, 0, 0) };
+            if (extra != null) end.Children.Add(extra);
+            var dl = new Button { Content = Icons.Icon(Icons.Download, 20), ToolTip = "Downloaden", Padding = new Thickness(8) };
+            dl.Click += (_, _) => save();
+            end.Children.Add(dl);
+            Grid.SetColumn(end, 3);
+            row.Children.Add(end);
+            list.Children.Add(row);
+        }
     }
 
     Button BackButton()
@@ -249,7 +291,7 @@ sealed partial class MainWindow : Window
     static StackPanel Stack(params UIElement[] items)
     {
         var p = new StackPanel();
-        foreach (var item in items) p.Children.Add(item);
+        foreach (var item in items) if (item != null) p.Children.Add(item);
         return p;
     }
 

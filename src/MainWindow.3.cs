@@ -437,7 +437,7 @@ sealed partial class MainWindow : Window
         }
         catch (Exception)
         {
-            Page(Text("De provider is niet bereikbaar."));
+            Page(Text("De provider is niet bereikbaar.", 16, "Steen"));
             return;
         }
         // The user may have left the TV page while the lineup loaded; do not draw over another
@@ -456,7 +456,7 @@ sealed partial class MainWindow : Window
 
         var groups = new ListBox { FontSize = 15, SelectionMode = SelectionMode.Extended };
         GuideRow.Marked.Clear();
-        Channel? anchor = null;
+        var d = new dn { agv = this, groups = groups, all = all };
         GuideRow.Selected = (null, null);
         GuideRow.Head = Math.Clamp(store.Widths.GetValueOrDefault("head", 250), 150, 520);
         Ruler.Dragged = () => { SaveWidths(); Place(); };
@@ -503,13 +503,14 @@ sealed partial class MainWindow : Window
         rows.ItemContainerStyle = rowStyle; // anders kleurt elke zenderrij bij selecteren of focus opeens
         bar.ValueChanged += (_, _) => Place();
         rows.SizeChanged += (_, _) => Place();
-        rows.PreviewMouseWheel += (_, e) => GuideRow.Horiz(-e.Delta / 120.0 * 96);
-        List<Channel> shown = [];
+        rows.PreviewMouseWheel += d.OnGuideWheel;
+        d.title = title; d.when = when; d.desc = desc; d.buttons = buttons; d.bar = bar; d.rows = rows; d.gl = GL;
+        groups.SelectionChanged += d.OnGroupSelected;
         GuideRow.HasReminder = HasReminder;
         GuideRow.Pick = (c, p, full) => SelectRow(c, p, full);
         GuideRow.Rename = (c, target) =>
         {
-            new OverlayWindow(this, target).SetContent(Stack([Text("Naam belt", 18, "Yellow"), Text(c.Name, 16, "Steen")]));
+            d.EditChannelName(c, target);
         };
         groups.MouseDoubleClick += (_, e) =>
         {
@@ -517,95 +518,37 @@ sealed partial class MainWindow : Window
             {
                 return;
             }
-            if (PicKey(t) is { } pk && epg.PicsPending(pk))
+            if (t is not ("@fav" or "@hist" or "@all"))
             {
-                _ = epg.LoadPics(catPics: PicKey(t));
-            }
-            else if (t is not ("@fav" or "@hist" or "@all"))
-            {
-                ShowGroupMenu(t, cat: catNames.GetValueOrDefault((string)t, ""));
-            }
-            else if (t is "@all")
-            {
-                ShowGroupMenu(t, all: true);
+                d.OnGroupDoubleClick(groups, e);
             }
         };
-        GuideRow.Context = (c, p, el) => ShowChannelMenu([c], p, el);
+        GuideRow.Context = d.ShowChannelMenu;
         Draggable(rows, (picked, to) =>
         {
-            var ids = new List<string>();
-            foreach (var (f, count) in Ranges(picked))
-            {
-                // Removing at f shifts the next item into f, so the same index is read and removed
-                // count times.
-                for (int i = f; i < f + count; i++)
-                {
-                    ids.Add(Key(rows.Items[f]));
-                    rows.Items.RemoveAt(f);
-                }
-                // Ranges after this one shift down by the removed count.
-                to -= count;
-            }
-            to = Math.Clamp(to, 0, rows.Items.Count);
-            for (int i = 0; i < ids.Count; i++)
-            {
-                rows.Items.Insert(to + i, Rowc(ids[i]));
-            }
+            d.MoveChannels(picked, to);
             Place();
-        }, null, () => rows.SelectedItems.Cast<object>().ToList(),
-            key => rows.SelectedIndex = IndexOf(key));
+        }, d.InHeader, d.MarkedChannels,
+            d.SelectOnly);
         Draggable(groups, (picked, to) =>
         {
-            var moved = picked.OrderBy(i => i).Select(i => (ListBoxItem)groups.Items[i])
-                .Where(l => l.Tag is not ("@fav" or "@hist" or "@all")).ToList();
-            foreach (var l in moved)
-            {
-                if (groups.Items.IndexOf(l) < to)
-                {
-                    to--;
-                }
-                groups.Items.Remove(l);
-            }
-            // The first three groups are fixed; nothing may be placed above them.
-            to = Math.Clamp(to, 3, groups.Items.Count);
-            for (int i = 0; i < moved.Count; i++)
-            {
-                groups.Items.Insert(to + i, moved[i]);
-            }
-            groups.SelectedIndex = to;
-        }, null, () => groups.SelectedItems.Cast<ListBoxItem>().Select(l => l.Tag).ToList(), (object? t) => groups.SelectedIndex = groups.Items.Cast<ListBoxItem>().ToList().FindIndex(l => Equals(l.Tag, t)));
+            d.MoveGroups(picked, to);
+        }, null, d.SelectedGroups, d.SelectGroup);
         groups.PreviewMouseRightButtonUp += (_, e) =>
         {
-            var sel = groups.SelectedItems.OfType<ListBoxItem>().Select(l => (string)l.Tag).ToList();
-            if (ItemAt(e, groups) is not (ListBoxItem { Tag: string t } and var one))
-            {
-                return;
-            }
-            if (!sel.Contains(t))
-            {
-                sel = [t];
-                groups.SelectedItems.Clear();
-                one.IsSelected = true;
-            }
-            SelMenu(owner => ShowGroupMenu(sel, all: false, owner));
+            d.ShowGroupMenu(groups, e);
         };
         rows.SelectionChanged += (_, _) =>
         {
-            if (rows.SelectedItem is Grid { Tag: Channel c })
+            if (rows.SelectedItem is Channel c && GuideRow.Selected.Ch != c)
             {
-                store.Last = c.Id;
+                d.ShowDetails(c, epg.Now(c)!);
                 Status(c.Name);
             }
         };
         rows.PreviewKeyDown += (_, e) =>
         {
-            Prog? cur = GuideRow.Selected.Prog;
-            if (cur is not null && (e.Key == Key.Space || e.Key == Key.Up || e.Key == Key.Down))
-            {
-                Ui.Voice.Say(cur.Title + (cur.Desc != "" ? ". " + cur.Desc : ""));
-            }
-            // Every key is handled here, so the ListBox does not move its own selection.
-            e.Handled = true;
+            d.OnGuideKey(rows, e);
         };
 
         var guide = new Grid();
@@ -614,7 +557,7 @@ sealed partial class MainWindow : Window
             guide.RowDefinitions.Add(new RowDefinition { Height = height });
         }
         var toNow = new Button { Content = Icons.With("M20,12a8,8 0 1,1 -16,0a8,8 0 1,1 16,0M12,7v5l3,2", "Spring naar nu", false, null), HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom, Margin = new(0, 0, 4, 10) };
-        toNow.Click += (_, _) => GoTo(Math.Clamp(GuideRow.Now(800) - GuideRow.Head - GuideRow.Wpx * 0.35, 0, GuideRow.Wpx * 0.8));
+        toNow.Click += (_, _) => ShowHour();
         Grid.SetRow(info, 0);
         Grid.SetRow(time, 1);
         Grid.SetRow(rows, 2);
@@ -629,5 +572,12 @@ sealed partial class MainWindow : Window
         // Open on Favourites, else History, else the first real group after All channels.
         groups.SelectedIndex = store.Favs.Count > 0 ? 0 : store.History.Count > 0 ? 1 : 3;
         rows.Loaded += (_, _) => ShowHour();
+
+        // Names the guide page uses for the dn handlers.
+        void Place() => d.ahc();
+        void SaveWidths() { store.Widths["head"] = GuideRow.Head; store.Save(); }
+        void SelectRow(Channel c, Prog p, bool full) => d.PickProgram(c, p, full);
+        // The first draw and "Spring naar nu" put now at a third of the visible width.
+        void ShowHour() { d.ahc(); d.agz((DateTime.Now - GuideRow.From).TotalMinutes * GuideRow.Px - bar.ViewportSize * 0.35); rows.Focus(); }
     }
 }

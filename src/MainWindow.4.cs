@@ -228,8 +228,8 @@ sealed partial class MainWindow : Window
             bool hasFile = File.Exists(j.File) && j.Bytes > 0;
             if (hasFile && j.State != "bezig") B("Afspelen", () => PlayFile(j), true);
             if (hasFile) B("In map tonen", () => Process.Start(new ProcessStartInfo(Path.GetDirectoryName(j.File)!) { UseShellExecute = true }));
-            if (j.State == "bezig") B("Stoppen", () => running = null);
-            if (j.Kind == "dl" && j.State is "gepauzeerd" or "mislukt" or "gestopt") B("Verder downloaden", () => Resume(j));
+            if (j.State == "bezig") B("Stoppen", () => jobCts?.Cancel());
+            if (j.Kind == "dl" && j.State is "gepauzeerd" or "mislukt" or "gestopt") B("Verder downloaden", () => new JobRow { Job = j, List = new JobList { Main = this, Recs = recs } }.Retry());
             B(j.State is "gepland" or "wacht" ? "Annuleren" : "Verwijderen", () =>
             {
                 // The running job is cancelled before it leaves the list, just like cancelling

@@ -546,11 +546,11 @@ sealed partial class MainWindow
             cl = [];
             if (SelectedGroup() is { } gid)
             {
-                var stars = store.Stars(gid).ToList();
-                foreach (var ch in Ordered(all.Where(x => x.GroupId == gid).ToList(), x => x.Id,
+                var stars = store.Favs;
+                foreach (var ch in Ordered(all.Where(x => x.Cat == gid).ToList(), x => x.Key,
                              store.ChanOrder.GetValueOrDefault(gid) ?? []))
                 {
-                    chans.Items.Add(new ListBoxItem { Content = $"{ch.Num}   {ch.Name}" + (stars.Contains(ch.Id) ? "  ★" : ""), Tag = ch.Id });
+                    chans.Items.Add(new ListBoxItem { Content = $"{ch.Num}   {ch.Name}" + (stars.Contains(ch.Key) ? "  ★" : ""), Tag = ch.Key });
                     cl.Add(ch);
                 }
             }
@@ -621,7 +621,7 @@ sealed partial class MainWindow
             }
 
             // cl is rebuilt on every folder pick, so indices from the channel list box match it.
-            var ids = MoveMany(cl, f, at, x => x.Id);
+            var ids = MoveMany(cl, f, at, x => x.Key);
             store.ChanOrder[gid] = ids;
             store.Save();
             PushChannels(gid);
@@ -692,7 +692,7 @@ sealed partial class MainWindow
         // sort last, and at most 40 are shown.
         var chans = all.Where(c =>
                 words.All(w => c.Name.Contains(w, StringComparison.CurrentCultureIgnoreCase)))
-            .OrderBy(c => c.Num == 0 ? int.MaxValue : c.Num).Take(40).ToList();
+            .OrderBy(new SearchView { Main = this }.FavRank).ThenBy(c => c.Num == 0 ? int.MaxValue : c.Num).Take(40).ToList();
         // Programme search runs only once the EPG is loaded. Otherwise the list stays empty.
         var shows = epg.Ready ? epg.Search(q, all, 60) : [];
         var body = new StackPanel();
@@ -717,7 +717,7 @@ sealed partial class MainWindow
                 return;
             }
 
-            body.Children.Add(Text($"{heading}  ({items.Count})", 20, margin: 18));
+            body.Children.Add(Text($"{heading}  ({items.Count})", 20, null, 18));
             foreach (var v in items)
             {
                 body.Children.Add(Row($"{v.Name}{(v.Year is { } y ? $" ({y})" : "")}", "",
@@ -750,7 +750,7 @@ sealed partial class MainWindow
                     () =>
                     {
                         if (live) { Open(c); }
-                        else if (past) { var r = store.CatchUpFor(c, p); if (r != null) { ShowWatch(r); } else { Status("Niet terug te kijken."); } }
+                        else if (past) { if (c.ArchiveDays > 0) { PlayArchive(c, p); } else { Status("Niet terug te kijken."); } }
                         else { ToggleReminder(c, p); ShowSearchAgain(q); }
                     }, tight: true));
             }

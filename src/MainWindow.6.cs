@@ -1,8 +1,10 @@
 using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
+using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using Forms = System.Windows.Forms;
 
 namespace Alletia;
@@ -82,6 +84,66 @@ internal sealed partial class MainWindow : Window
     private UIElement Section(string s)
     {
         var panel = new StackPanel { MaxWidth = 720, HorizontalAlignment = HorizontalAlignment.Left };
+
+        UIElement Button(string text, Action a, bool primary)
+        {
+            var button = new Button { Content = text, Margin = new Thickness(0, 14, 10, 0), HorizontalAlignment = HorizontalAlignment.Left };
+            if (primary) button.Style = (Style)FindResource("Primary");
+            button.Click += (_, _) => a();
+            return button;
+        }
+
+        // The set actions save themselves, so the helpers below only show and report the choice.
+        CheckBox Check(string text, bool on, Action<bool> set)
+        {
+            var box = new CheckBox
+            {
+                IsChecked = on,
+                Margin = new Thickness(0, 16, 0, 0),
+                Content = new TextBlock { Text = text, FontSize = 16, Foreground = Brush("Krijt"), TextWrapping = TextWrapping.Wrap, MaxWidth = 640 },
+            };
+            box.Click += (_, _) => set(box.IsChecked == true);
+            return box;
+        }
+
+        void Row(string label, string value) => new InfoRows { Panel = panel, Main = this }.Add(label, value);
+
+        ComboBox Dropdown(string label, string[] names, string current, Action<string> set)
+        {
+            panel.Children.Add(Label(label));
+            var combo = new ComboBox { Width = 260, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 0) };
+            foreach (var name in names) combo.Items.Add(name);
+            // Selected before the handler is attached, so building the list never saves.
+            combo.SelectedItem = names.Contains(current) ? current : names[0];
+            combo.SelectionChanged += (_, _) => set((string)combo.SelectedItem);
+            panel.Children.Add(combo);
+            return combo;
+        }
+
+        void Swatches(string label, (string, string)[] items, string current, Action<string> set)
+        {
+            // An empty stored value means the default, the first item of the list.
+            if (current == "") current = items[0].Item1;
+            panel.Children.Add(Label(label));
+            var row = new WrapPanel { Margin = new Thickness(0, 8, 0, 0), MaxWidth = 640, HorizontalAlignment = HorizontalAlignment.Left };
+            foreach (var (name, hex) in items)
+            {
+                var swatch = new Border
+                {
+                    Width = 28, Height = 28, CornerRadius = new CornerRadius(14), BorderThickness = new Thickness(1),
+                    Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#" + hex)),
+                    BorderBrush = new SolidColorBrush(Color.FromArgb(80, 255, 255, 255)),
+                };
+                var ring = new Border { Width = 38, Height = 38, CornerRadius = new CornerRadius(19), BorderThickness = new Thickness(2.5), Child = swatch, Background = Brushes.Transparent };
+                if (name == current) ring.SetResourceReference(Border.BorderBrushProperty, "Krijt");
+                var pick = new Button { Style = (Style)FindResource("Plain"), Content = ring, ToolTip = name, Margin = new Thickness(0, 0, 6, 6), Cursor = Cursors.Hand };
+                AutomationProperties.SetName(pick, name);
+                pick.Click += (_, _) => set(name);
+                row.Children.Add(pick);
+            }
+            panel.Children.Add(row);
+            panel.Children.Add(Text(current, 13, "Steen", 2, double.PositiveInfinity));
+        }
         // This section returns early with a wider panel of its own; it never reaches the switch.
         if (s == "Zenders en mappen")
         {
@@ -95,8 +157,8 @@ internal sealed partial class MainWindow : Window
                 panel.Children.Add(Button("Catalogus en zenders vernieuwen", Refresh, false));
                 panel.Children.Add(Text("ALLETIA bewaart de zenderlijst en de catalogus op deze pc, zodat alles meteen open is; elke 6 uur worden ze op de achtergrond bijgewerkt.", 14, "Steen", 8, 640));
                 panel.Children.Add(Check("Start ALLETIA bij het opstarten van Windows", AutoStart, v => AutoStart = v));
-                panel.Children.Add(Check("Laatste kanaal afspelen bij app start", store.LastOnStart, v => { store.LastOnStart = v; store.Save("LastOnStart"); }));
-                panel.Children.Add(Check("Sluiten (×) houdt ALLETIA actief in het systeemvak (voor downloads, opnames en herinneringen); afsluiten via het pictogram daar", store.CloseToTray, v => { store.CloseToTray = v; store.Save("CloseToTray"); }));
+                panel.Children.Add(Check("Laatste kanaal afspelen bij app start", store.LastOnStart, v => { store.LastOnStart = v; store.Save(); }));
+                panel.Children.Add(Check("Sluiten (×) houdt ALLETIA actief in het systeemvak (voor downloads, opnames en herinneringen); afsluiten via het pictogram daar", store.CloseToTray, v => { store.CloseToTray = v; store.Save(); }));
                 panel.Children.Add(Text("Er is maar één stream tegelijk: speelt de tv al, dan neemt de pc het over.", 14, "Steen", 10, double.PositiveInfinity));
                 break;
             case "Afspeellijst":
@@ -113,34 +175,34 @@ internal sealed partial class MainWindow : Window
                 // Clamps the stored index to 0..2 so an out-of-range value still shows a valid
                 // choice; a chosen label maps back to its index in the same three-name order.
                 Dropdown("Buffergrootte", ["Klein", "Gemiddeld", "Groot"], new[] { "Klein", "Gemiddeld", "Groot" }[Math.Clamp(store.Buffer, 0, 2)],
-                    v => { store.Buffer = Array.IndexOf(new[] { "Klein", "Gemiddeld", "Groot" }, v); store.Save("Buffer"); OnChange?.Invoke(); });
-                panel.Children.Add(Check("Hardwaredecodering (zuiniger; zet uit bij beeldfouten)", store.HwDec, v => { store.HwDec = v; store.Save("HwDec"); OnChange?.Invoke(); }));
-                panel.Children.Add(Check("Audio doorvoer (Dolby/DTS ongewijzigd naar je receiver of soundbar via HDMI/S/PDIF)", store.Passthrough, v => { store.Passthrough = v; store.Save("Passthrough"); Player.Passthrough = v; }));
-                panel.Children.Add(Check("Ondertiteling standaard aan", store.SubsOn, v => { store.SubsOn = v; store.Save("SubsOn"); }));
+                    v => { store.Buffer = Array.IndexOf(new[] { "Klein", "Gemiddeld", "Groot" }, v); store.Save(); });
+                panel.Children.Add(Check("Hardwaredecodering (zuiniger; zet uit bij beeldfouten)", store.HwDec, v => { store.HwDec = v; store.Save(); }));
+                panel.Children.Add(Check("Audio doorvoer (Dolby/DTS ongewijzigd naar je receiver of soundbar via HDMI/S/PDIF)", store.Passthrough, v => { store.Passthrough = v; store.Save(); }));
+                panel.Children.Add(Check("Ondertiteling standaard aan", store.SubsOn, v => { store.SubsOn = v; store.Save(); }));
                 panel.Children.Add(Label("Voorkeurstalen audio en ondertiteling (taalcodes, op volgorde)"));
                 var langs = new TextBox { Text = store.Langs, Width = 360, HorizontalAlignment = HorizontalAlignment.Left };
-                // Saves only when focus leaves the box, not on every keystroke; clears the cached
-                // language choice and audio track so the new order takes effect on the next
+                // Saves only when focus leaves the box, not on every keystroke; the player reads the
+                // languages when it starts, so the new order takes effect on the next
                 // stream.
-                langs.LostFocus += (_, _) => { store.Langs = langs.Text.Trim(); store.Save("Langs"); Player.StableLangs = null; Player.AudioTrack = null; };
+                langs.LostFocus += (_, _) => { store.Langs = langs.Text.Trim(); store.Save(); };
                 panel.Children.Add(langs);
                 panel.Children.Add(Text("Toetsen: spatie pauze · ←/→ 10 s · PgUp/PgDn 1 min (live: zender) · ↑/↓ volume (live: zender) · +/- volume · M dempen · F volledig scherm · Esc terug", 14, "Steen", 18, double.PositiveInfinity));
                 break;
             case "EPG":
                 Row("Status", epg.Ready ? "Geladen" : "Wordt geladen…");
                 panel.Children.Add(Text("De programmagids komt van je provider (of de EPG-bron van de afspeellijst op de tv) en wordt bij elke start bijgewerkt.", 14, "Steen", 10, double.PositiveInfinity));
-                panel.Children.Add(Button("EPG bijwerken", () => _ = epg.Refresh(), false));
+                panel.Children.Add(Button("EPG bijwerken", () => { Epg.Forget(); _ = LoadGuide(); }, false));
                 break;
             case "VOD":
                 Row("Downloads op deze pc", DownloadDir);
                 // Reopens the VOD section so the row shows the new folder; a cancelled dialog
                 // changes nothing.
-                panel.Children.Add(Button("Andere map kiezen", () => { var f = new Forms.FolderBrowserDialog { SelectedPath = DownloadDir }; if (f.ShowDialog() == Forms.DialogResult.OK) { store.DlDir = f.SelectedPath; store.Save("DlDir"); ShowSettings("VOD"); } }, false));
-                panel.Children.Add(Check("Ondertitels in mijn talen standaard aanvinken (Afspelen › Voorkeurstalen)", store.DlSubs, v => { store.DlSubs = v; store.Save("DlSubs"); }));
+                panel.Children.Add(Button("Andere map kiezen", () => { var f = new Forms.FolderBrowserDialog { SelectedPath = DownloadDir }; if (f.ShowDialog() == Forms.DialogResult.OK) { store.DownloadDir = f.SelectedPath; store.Save(); ShowSettings("VOD"); } }, false));
+                panel.Children.Add(Check("Ondertitels in mijn talen standaard aanvinken (Afspelen › Voorkeurstalen)", store.DlSubs, v => { store.DlSubs = v; store.Save(); }));
                 Row("Opnames op deze pc", RecordDir);
-                panel.Children.Add(Button("Andere map voor opnames", () => { var f = new Forms.FolderBrowserDialog { SelectedPath = RecordDir }; if (f.ShowDialog() == Forms.DialogResult.OK) { store.RecDir = f.SelectedPath; store.Save("RecDir"); ShowSettings("VOD"); } }, false));
+                panel.Children.Add(Button("Andere map voor opnames", () => { var f = new Forms.FolderBrowserDialog { SelectedPath = RecordDir }; if (f.ShowDialog() == Forms.DialogResult.OK) { store.RecordDir = f.SelectedPath; store.Save(); ShowSettings("VOD"); } }, false));
                 panel.Children.Add(Text("Bij elke download of opname kun je ook een andere map kiezen; ALLETIA onthoudt die per bestand.", 14, "Steen", 10, 640));
-                panel.Children.Add(Check("Volgende aflevering automatisch afspelen", store.AutoNext, v => { store.AutoNext = v; store.Save("AutoNext"); }));
+                panel.Children.Add(Check("Volgende aflevering automatisch afspelen", store.AutoNext, v => { store.AutoNext = v; store.Save(); }));
                 break;
             case "Ouderlijk toezicht":
                 Row("Status", store.ParentalOn ? $"Aan · {store.Blocked.Count} geblokkeerd" : "Uit");
@@ -148,23 +210,23 @@ internal sealed partial class MainWindow : Window
                 break;
             case "Uiterlijk":
                 panel.Children.Add(Label("TV gids"));
-                panel.Children.Add(Check("Toon kanaal nummers", store.GuideNumbers, v => { store.GuideNumbers = v; store.Save("GuideNumbers"); }));
-                panel.Children.Add(Check("Toon logo's", store.GuideLogos, v => { store.GuideLogos = v; store.Save("GuideLogos"); }));
+                panel.Children.Add(Check("Toon kanaal nummers", store.GuideNumbers, v => { store.GuideNumbers = v; store.Save(); }));
+                panel.Children.Add(Check("Toon logo's", store.GuideLogos, v => { store.GuideLogos = v; store.Save(); }));
                 panel.Children.Add(Text("Kleur thema, zoals op de tv.", 15, "Steen", 24, double.PositiveInfinity));
-                Swatches("Achtergrond kleur", Theme.Backgrounds.Select(x => (x.Name, x.Hex[1])).ToArray(), store.Background,
-                    v => { store.Background = v; store.Save("Background"); Theme.Apply(store); RefreshPage?.Invoke(); });
-                Swatches("Accent kleur", Theme.Accents, store.Accent, v => { store.Accent = v; store.Save("Accent"); Theme.Apply(store); RefreshPage?.Invoke(); });
-                Swatches("Selectie kleur", Theme.Selections, store.Selection, v => { store.Selection = v; store.Save("Selection"); Theme.Apply(store); RefreshPage?.Invoke(); });
+                Swatches("Achtergrond kleur", Theme.Backgrounds.Select(x => (x.Name, x.Cols[1])).ToArray(), store.Background,
+                    v => { store.Background = v; store.Save(); Theme.Apply(store); RefreshPage?.Invoke(); });
+                Swatches("Accent kleur", Theme.Accents, store.Accent, v => { store.Accent = v; store.Save(); Theme.Apply(store); RefreshPage?.Invoke(); });
+                Swatches("Selectie kleur", Theme.Selections, store.Selection, v => { store.Selection = v; store.Save(); Theme.Apply(store); RefreshPage?.Invoke(); });
                 panel.Children.Add(Button("Standaard ALLETIA kleuren", () =>
                 {
-                    (store.Background, store.Accent, store.Selection) = ("Donker", "Rood", "Wit");
-                    store.Save("Background"); store.Save("Accent"); store.Save("Selection");
+                    (store.Background, store.Accent, store.Selection) = (Theme.Backgrounds[0].Name, Theme.Accents[0].Name, Theme.Selections[0].Name);
+                    store.Save();
                     Theme.Apply(store); RefreshPage?.Invoke();
                 }, false));
                 break;
             case "Overige":
                 panel.Children.Add(Label("Zoeken"));
-                panel.Children.Add(Check("Toon favoriete kanalen eerst", store.SearchFavFirst, v => { store.SearchFavFirst = v; store.Save("SearchFavFirst"); }));
+                panel.Children.Add(Check("Toon favoriete kanalen eerst", store.SearchFavFirst, v => { store.SearchFavFirst = v; store.Save(); }));
 
                 // Shared minute choices for pre-roll, post-roll and reminders. A stored value not
                 // in this list is shown as is, and int.Parse never fails on a chosen value because
@@ -177,14 +239,14 @@ internal sealed partial class MainWindow : Window
                     // The three codes follow the order of formats, so index 1 gives "mp4". A
                     // stored code that is not mp4 or ts shows as MKV.
                     store.RecFormat = new[] { "mkv", "mp4", "ts" }[Array.IndexOf(formats, v)];
-                    store.Save("RecFormat");
+                    store.Save();
                 }).Width = 440;
-                panel.Children.Add(Check("Daarna kleiner maken met H.265 (ongeveer de helft; kost tijd en een klein beetje kwaliteit)", store.RecSmall, v => { store.RecSmall = v; store.Save("RecSmall"); }));
-                Dropdown("Start met opnemen vóór het programma, min", before.Select(m => m.ToString()).ToArray(), store.RecPre.ToString(), v => { store.RecPre = int.Parse(v); store.Save("RecPre"); });
-                Dropdown("Stop met opnemen na het programma, min", before.Select(m => m.ToString()).ToArray(), store.RecPost.ToString(), v => { store.RecPost = int.Parse(v); store.Save("RecPost"); });
+                panel.Children.Add(Check("Daarna kleiner maken met H.265 (ongeveer de helft; kost tijd en een klein beetje kwaliteit)", store.RecSmall, v => { store.RecSmall = v; store.Save(); }));
+                Dropdown("Start met opnemen vóór het programma, min", before.Select(m => m.ToString()).ToArray(), store.RecPre.ToString(), v => { store.RecPre = int.Parse(v); store.Save(); });
+                Dropdown("Stop met opnemen na het programma, min", before.Select(m => m.ToString()).ToArray(), store.RecPost.ToString(), v => { store.RecPost = int.Parse(v); store.Save(); });
 
                 panel.Children.Add(Label("Herinneringen"));
-                Dropdown("Herinnering vóór de start, min", before.Select(m => m.ToString()).ToArray(), store.RemBefore.ToString(), v => { store.RemBefore = int.Parse(v); store.Save("RemBefore"); });
+                Dropdown("Herinnering vóór de start, min", before.Select(m => m.ToString()).ToArray(), store.RemBefore.ToString(), v => { store.RemBefore = int.Parse(v); store.Save(); });
                 break;
             case "Koppeling met tv":
                 Row("Tv", store.Key == "" ? "Niet gekoppeld" : store.Tv);
@@ -192,7 +254,7 @@ internal sealed partial class MainWindow : Window
                 panel.Children.Add(Text("Favorieten, zendergeschiedenis, Mijn lijst en kijkposities lopen gelijk met de tv.", 14, "Steen", 16, double.PositiveInfinity));
                 // Unpairing reruns the job tick at once and redraws the section so the button
                 // switches to Koppelen.
-                panel.Children.Add(store.Key == "" ? Button("Koppelen met tv", ShowPair, true) : Button("Ontkoppelen", () => { store.Unpair(); JobsTick(); ShowSettings("Koppeling met tv"); }, false));
+                panel.Children.Add(store.Key == "" ? Button("Koppelen met tv", ShowPair, true) : Button("Ontkoppelen", async () => { await tv.Unpair(); store.Save(); JobsTick(); ShowSettings("Koppeling met tv"); }, false));
                 break;
             case "Over":
                 Row("Versie", Update.Current.ToString(3));
@@ -253,6 +315,47 @@ internal sealed partial class MainWindow : Window
                 break;
         }
         return panel;
+    }
+
+    /// <summary>Shows the colour section again, so the ring moves and the new brushes are read.</summary>
+    Action RefreshPage => () => ShowSettings("Uiterlijk");
+
+    /// <summary>
+    /// Fetches the playlist from the tv again when paired, drops the provider's cached lists and
+    /// starts over, so both come in fresh.
+    /// </summary>
+    async void Refresh()
+    {
+        var said = "Lijsten worden opnieuw opgehaald";
+        try
+        {
+            if (store.Key != "") { await FetchWithPin(); store.Save(); }
+        }
+        // Any failure counts as the tv being unreachable; the provider's lists are fetched again
+        // all the same, with the playlist already kept.
+        catch (Exception) { said = "De tv is niet bereikbaar. Staat ALLETIA in beeld op de tv?"; }
+        Xtream.ForgetCache();
+        Ready();
+        Status(said);
+    }
+
+    async void SendFeedback((string, string)[] kinds, ComboBox kind, TextBox msg, TextBox contact, TextBlock said, UIElement send)
+    {
+        // Messages under five characters after trimming are refused locally without a network
+        // call.
+        if (msg.Text.Trim().Length < 5)
+        {
+            said.Text = "Schrijf iets meer.";
+            return;
+        }
+        // Disabled while sending, so one click sends one message.
+        send.IsEnabled = false;
+        said.Text = "Versturen…";
+        var result = await Feedback.Send(kinds.First(k => k.Item2 == (string)kind.SelectedItem).Item1, msg.Text.Trim(), contact.Text.Trim(), store.Key);
+        // Any 2xx counts as sent; the text is kept on failure so it can be sent again.
+        said.Text = result / 100 == 2 ? "Bedankt! Je bericht is verstuurd." : result == 429 ? "Te veel berichten, probeer het later opnieuw." : "Versturen lukt niet. Controleer de internetverbinding.";
+        if (result / 100 == 2) msg.Text = "";
+        send.IsEnabled = true;
     }
 
     /// <summary>

@@ -262,10 +262,10 @@ internal sealed partial class MainWindow : Window {
         /// <summary>Zenders en mappen één keer ophalen; lukt dat niet, dan blijft het scherm leeg.</summary>
         public async void Load(object sender, RoutedEventArgs e) {
             // Loading happens only once: a filled channel list or a missing api skips it.
-            if (All.Count > 0 || Main.api == null) return;
+            if (All.Count > 0 || Main.xt == null) return;
             try {
                 All = await Main.Lineup();
-                Cats = await Main.api.LiveCategories();
+                Cats = await Main.xt.LiveCategories();
                 Main.catNames = Cats.ToDictionary(c => c.Id, c => c.Name);
                 GroupList = Main.GuideGroups(Cats);
             } catch (Exception) {

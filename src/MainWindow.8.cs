@@ -17,7 +17,7 @@ sealed partial class MainWindow : Window
     /// call it again so the labels and selected rings reflect the new state. The open argument is
     /// not read anywhere in this method.
     /// </summary>
-    void ShowSettings(string open = "Algemeen")
+    void ShowSettingsPanel(string open = "Algemeen")
     {
         // Clearing first is required because every section below appends to the panel; without it
         // a rebuild would stack a second copy of all controls.
@@ -365,4 +365,10 @@ sealed partial class MainWindow : Window
         });
         panel.Children.Add(unpair);
     }
+
+    /// <summary>A heading in the settings panel.</summary>
+    void Header(string s) => panel.Children.Add(Text(s, 22, null, 30));
+
+    /// <summary>A small explanation in the settings panel.</summary>
+    void Sub(string s) => panel.Children.Add(Text(s, 13, "Steen", 4, 640));
 }

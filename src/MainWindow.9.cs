@@ -103,7 +103,7 @@ sealed partial class MainWindow : Window
         {
             // Groups whose id starts with @ are built in and cannot be renamed.
             if (item.Tag is not string id || id.StartsWith('@')) return;
-            MainWindow.EditName(gl!.First(g => g.id == id).name, n => MainWindow.Work(async () => { await agv!.RenameGroup(id, n); ReselectGroup(); groups!.SelectedItem = item; }), item, null, 0, 200);
+            MainWindow.EditName(gl!.First(g => g.id == id).name, n => { agv!.SetName("g:" + id, n); int k = gl!.FindIndex(g => g.id == id); gl[k] = (id, n != "" ? n : Icons.Dot(agv.catNames.GetValueOrDefault(id, ""))); item.Content = Icons.Tagged(gl[k].name, 15); ReselectGroup(); groups!.SelectedItem = item; }, item, null, 0, 200);
         }
         internal void OnGroupDoubleClick(object a, MouseButtonEventArgs e)
         {
@@ -120,7 +120,7 @@ sealed partial class MainWindow : Window
             // marked ones. Otherwise the single-channel menu is shown.
             if (GuideRow.Marked.Count > 1 && GuideRow.Marked.Contains(c.Key)) {
                 var keys = GuideRow.Marked.ToList();
-                MainWindow.Menu(rows!, new() {
+                MainWindow.Menu(rows!, new List<(string, Action?)> {
                     ($"{keys.Count} zenders toevoegen aan favorieten", keys.All(agv!.store.Favs.Contains) ? null : () => { foreach (string k in keys) if (!agv.store.Favs.Contains(k)) agv.store.SetFav(k, true); agv.store.Save(); GuideRow.Changed?.Invoke(); if (GuideRow.Selected.Ch is { } selected) ShowDetails(selected, GuideRow.Selected.Pr!); }),
                     ($"{keys.Count} zenders verwijderen uit favorieten", !keys.Any(agv.store.Favs.Contains) ? null : () => { foreach (string k in keys) if (agv.store.Favs.Contains(k)) agv.store.SetFav(k, false); agv.store.Save(); if (CurrentGroup() == "@fav") ReselectGroup(); else if (GuideRow.Selected.Ch is { } selected) ShowDetails(selected, GuideRow.Selected.Pr!); }),
                     ("Selectie opheffen", () => { GuideRow.Marked.Clear(); GuideRow.Changed?.Invoke(); })
@@ -182,12 +182,12 @@ sealed partial class MainWindow : Window
             List<int> set = groups.SelectedItems.Cast<object>().Select(agw ??= GroupIndex).OrderBy(x => x).ToList();
             List<(string, Action?)> m = new() {
                 ("Map omhoog", set[0] > 3 ? () => MoveGroups(set, set[0] - 1) : null),
-                ("Map omlaag", set[0] >= 3 && set[^1] < groups.Items.Count - 1 ? () => MoveGroups(set, set[^1] + 2) : null),
+                ("Map omlaag", set[0] >= 3 && set[^1] < groups.Items.Count - 1 ? () => MoveGroups(set, set[^1] + 1) : null),
                 ("Bovenaan zetten", set[0] > 3 ? () => MoveGroups(set, 3) : null)
             };
             // Restoring the order is offered only when a custom order exists, either saved for
             // this group or kept as a TV order under its name.
-            if (id != "@hist") m.Add(("Zendervolgorde herstellen", agv!.store.ChanOrder.ContainsKey(id) || agv.TvName(id) is string t && t != "@fav" && agv.store.TvOrders.ContainsKey(t) ? () => { agv!.store.ChanOrder.Remove(id); agv.store.Save(); agv.PushChannels(id); ReselectGroup(); } : null));
+            if (id != "@hist") m.Add(("Zendervolgorde herstellen", agv!.store.ChanOrder.ContainsKey(id) || agv.TvName(id) is string t && t != "@fav" && agv.store.TvOrders.ContainsKey(t) ? () => { agv!.store.ChanOrder.Remove(id); agv.store.Save(); agv.ResetOrder(id); ReselectGroup(); } : null));
             m.Add(("Naam wijzigen", id.StartsWith('@') ? null : () => EditGroupName(item)));
             m.Add(("Volgorde aanpassen in Instellingen", agx ??= OpenChannelSettings));
             MainWindow.Menu(groups!, m);

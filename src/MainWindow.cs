@@ -53,9 +53,9 @@ sealed partial class MainWindow : Window
         {
             try
             {
-                var found = (await Discovery.Search()).FirstOrDefault();
+                var found = await TvLink.Find();
                 if (found == null) state.Text = "De tv wordt niet gevonden op dit netwerk. Vul het adres hierboven in.";
-                else { if (ip.Text == "") ip.Text = found.Ip; state.Text = ""; }
+                else { if (ip.Text == "") ip.Text = found; state.Text = ""; }
             }
             catch { state.Text = "Zoeken mislukt. Vul het adres hierboven in."; }
         }
@@ -74,13 +74,18 @@ sealed partial class MainWindow : Window
             go.IsEnabled = false; state.Text = "Bezig met koppelen…";
             try
             {
-                // The tv session is used for the saved address right after pairing, so pairing
-                // must succeed first.
-                await new TvLink(TvSettings.Load(host)).Pair(c, "");
+                // Pairing takes two steps: the code sent from here, then Koppelen on the tv, which
+                // gives this pc its key.
+                var (device, confirm) = await tv.Pair(host, c);
+                state.Text = "Bevestig op de tv met Koppelen" + (confirm == "" ? "" : $" (code {confirm})") + "…";
+                using var wait = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+                var r = await tv.WaitPaired(host, device, wait.Token);
+                if (r != "ok") throw new TvError(401, r == "denied" ? "geweigerd op de tv" : "niet op tijd bevestigd op de tv");
                 store.Tv = host; store.Save(null);
-                _ = Discovery.SaveAddress(host, tv.Tokens!.Session);
                 Status("TV gekoppeld");
                 await FetchWithPin();
+                // A fetch may bring a new sync secret.
+                sync.Keys(); store.Save();
                 Ready();
             }
             catch (TvError e) when (e.Status is 423 or 401)
@@ -186,7 +191,7 @@ sealed partial class MainWindow : Window
                 var cat = xt.IdOf(it);
                 right.Child = cat == ""
                     ? Text("Categorie niet gevonden.", 16, "Steen")
-                    : Posters(Sorted(await xt.VodItems(type, cat)), () => ShowBrowse(type));
+                    : Posters(Sorted(await xt.Items(type, cat)), () => ShowBrowse(type));
             }
         }
         cats.SelectionChanged += async (_, _) => await ShowCat();
@@ -201,11 +206,10 @@ sealed partial class MainWindow : Window
         {
             try
             {
-                var list = await xt.VodCategories(type);
-                catNames = list.ToDictionary(c => c.Id, c => c.Name);
+                var list = await xt.Categories(type);
                 // Favourite categories are stored as "v", the type and ":" plus the id, and get a
                 // heart prefix.
-                foreach (var c in list) cats.Items.Add(store.Fav.Contains("v" + type + ":" + c.Id) ? "♥ " + c.Name : (object)c.Name);
+                foreach (var c in list) cats.Items.Add(store.Favs.Contains("v" + type + ":" + c.Id) ? "♥ " + c.Name : (object)c.Name);
                 var n = store.Counts.TryGetValue("v" + type, out var v) ? v : 0;
                 cats.Items.Insert(0, "★ " + (type == "m"
                     ? (n == 0 ? "Mijn films" : $"Mijn films ({n})")
@@ -429,7 +433,7 @@ sealed partial class MainWindow : Window
         if (pin == null) return false;
         // The PIN is compared as a lowercase hex SHA-256 of the prefixed string, so PinHash must
         // be stored in the same format.
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("alletia-pin:" + pin))).ToLowerInvariant();
+        var hash = System.Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("alletia-pin:" + pin))).ToLowerInvariant();
         if (hash != store.PinHash) { MessageBox.Show("Onjuiste pincode.", "ALLETIA"); return false; }
         unlockedUntil = DateTime.Now.AddMinutes(10);
         return true;
@@ -444,8 +448,8 @@ sealed partial class MainWindow : Window
         var cur = c;
         Open(ItemFor(cur), w =>
         {
-            w.LoadList(list, cur);
-            w.OnNavigate = d =>
+            w.Live = new LiveInfo(list, epg, () => cur, ch => ItemFor(cur = ch), ch => store.Favs.Contains(ch.Key), ch => { store.SetFav(ch.Key, !store.Favs.Contains(ch.Key)); store.Save(); });
+            w.Zap = d =>
             {
                 // d is the step relative to the channel currently playing. Moving past either end
                 // returns null and leaves cur unchanged.
@@ -453,7 +457,6 @@ sealed partial class MainWindow : Window
                 if (i < 0 || i >= list.Count) return null;
                 cur = list[i];
                 // Zapping remembers the channel as the last watched one.
-                store.LastCh = cur.Key; store.Save(cur.Key);
                 return ItemFor(cur);
             };
         });
@@ -463,7 +466,7 @@ sealed partial class MainWindow : Window
     {
         if (!Allowed(c) || !FreeConnection()) return;
         await TakeStream();
-        Open(new PlayItem($"{c.Name} – {p.Title} ({p.Start:ddd d MMM HH:mm})", xt.ArchiveUrl(c, p), "", "archive", c.Id), null);
+        Open(new PlayItem($"{c.Name} – {p.Title} ({p.Start:ddd d MMM HH:mm})", xt.ArchiveUrl(c, p), "", "archive", c.Id, "", 0));
     }
 
     // take the stream off the tv first
@@ -476,7 +479,7 @@ sealed partial class MainWindow : Window
         return pos;
     }
 
-    void Open(PlayItem item, Action<PlayerWindow> setup)
+    void Open(PlayItem item, Action<PlayerWindow>? setup = null)
     {
         var w = new PlayerWindow(item, store, tv) { Owner = this,
             Subs = it => it.Type is "live" or "archive" ? Task.FromResult(new List<(string, string)>())   // live has no subtitle track

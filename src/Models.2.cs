@@ -7,8 +7,14 @@ namespace Alletia;
 /// <summary>
 /// Added defaults to 0 when omitted; every other field is required.
 /// </summary>
-record VodItem(string Type, string Sid, string Name, string Icon, string Rating, string Ext, long Added = 0);
-record Episode(string Id, int Season, int Num, string Title, string Ext, string Plot, string Image);
+record VodItem(string Type, string Sid, string Name, string Icon, string Rating, string Ext, long Added = 0)
+{
+    public string? Year { get; init; }   // null = unknown
+}
+record Episode(string Id, int Season, int Num, string Title, string Ext, string Plot, string Image)
+{
+    public int Length { get; init; }   // minutes, 0 = unknown
+}
 /// <summary>
 /// Episodes holds the list of episodes for the title.
 /// </summary>

@@ -62,10 +62,10 @@ internal static class Program
         // normal main window.
         if (file != null)
         {
-            var ps = Store.Load(browse: null);
+            var ps = Store.Load();
             return app.Run(new PlayerWindow(
                 new PlayItem(System.IO.Path.GetFileName(file), file, "", "archive",
-                             Logo: "", Description: "", StartSec: 0), ps, new TvLink(ps)));
+                             "", "", 0), ps, new TvLink(ps)));
         }
         // These handlers are registered only on the main-window path; self-tests and --playfile
         // run without them.

@@ -88,8 +88,8 @@ internal static class SelfTest
 
         // Posities van de tv: de nieuwste wint.
         s.Merge([
-            ("m:1", new Position(Ms: 100000, Total: 7200000, Changed: 1, Kind: "m", Sid: "1")),
-            ("e:9", new Position(Ms: 50000, Total: 0, Changed: 5, Kind: "s", Sid: "3")),
+            ("m:1", new Position(Pos: 100000, Dur: 7200000, Ts: 1, Type: "m", Sid: "1")),
+            ("e:9", new Position(Pos: 50000, Dur: 0, Ts: 5, Type: "s", Sid: "3")),
         ]);
         // This TV position has Changed 1, older than the local save, so the local 41:10 must
         // survive the merge.
@@ -97,7 +97,7 @@ internal static class SelfTest
         Check(s.Resume("e:9") == 50000, "een nieuwe tv-positie komt erbij");
         // Changed set to long.MaxValue guarantees this entry is newer than any local timestamp, so
         // it has to win.
-        s.Merge([("m:1", new Position(Ms: 60000, Total: 7200000, Changed: long.MaxValue, Kind: "m", Sid: "1"))]);
+        s.Merge([("m:1", new Position(Pos: 60000, Dur: 7200000, Ts: long.MaxValue, Type: "m", Sid: "1"))]);
         Check(s.Resume("m:1") == 60000, "een nieuwere tv-positie wint");
 
         // Opslaan en terug laden, zonder het wachtwoord leesbaar.
@@ -264,7 +264,7 @@ internal static class SelfTest
         // Gegevens en sleutels van de tv ophalen.
         link.Fetch().Wait();
         // The result is discarded; only the side effect of fetching keys matters here.
-        _ = sync.Keys();
+        sync.Keys();
         store.Save();
         Console.WriteLine($"sync {(sync.On ? "aan" : "uit")} via {store.SyncUrl}, profiel {store.Profile}");
         // Without sync turned on, the remaining checks cannot work, so the test fails at once.

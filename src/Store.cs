@@ -47,6 +47,7 @@ internal sealed class Store
     public string Accent { get; set; } = "";       // accent hex override (empty = default)
     public string Selection { get; set; } = "";    // highlight hex override (empty = default)
     public bool LastOnStart { get; set; }
+    public string LastCh { get; set; } = "";      // key of the last live channel played, for LastOnStart
     public bool RailSmall { get; set; }
     public bool CloseToTray { get; set; }
     public int Buffer { get; set; }                // cache seconds
@@ -173,4 +174,13 @@ internal sealed class Store
         foreach (var (k, p) in tv)
             if (!Positions.TryGetValue(k, out var cur) || p.Ts > cur.Ts) Positions[k] = p;
     }
+
+    // Forget the TV pairing and the sync account it gave; the TV's address and the playlist stay.
+    public void Unpair() { Key = ""; SyncUrl = SyncAccount = SyncSecret = ""; Pending.Clear(); }
+
+    // My list titles per kind: "vm" films, "vs" series (keys are "m:" or "s:" plus the sid).
+    [JsonIgnore] public Dictionary<string, int> Counts => MyList.Where(k => k.Length > 2).GroupBy(k => "v" + k[..1]).ToDictionary(g => g.Key, g => g.Count());
+
+    // How far an item was watched, 0..1, from its resume point.
+    public double Progress(string key) => Positions.TryGetValue(key, out var p) && p.Dur > 0 ? (double)p.Pos / p.Dur : 0;
 }

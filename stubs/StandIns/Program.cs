@@ -7,7 +7,15 @@ static class Program
     static void Main(string[] args)
     {
         var sync = new SyncRelay();
-        Console.WriteLine("Sync relay:  " + sync.Start());
+        var syncUrl = sync.Start();
+        Console.WriteLine("Sync relay:  " + syncUrl);
+        var provider = new Provider(Path.Combine(AppContext.BaseDirectory, "data"));
+        var providerUrl = provider.Start();
+        Console.WriteLine("Provider:    " + providerUrl + $"  (Xtream Codes, gebruiker {provider.User}, wachtwoord {provider.Pass})");
+        // The program always finds the TV on port 8642; pair with host 127.0.0.1.
+        var tv = new TvRelay(Path.Combine(AppContext.BaseDirectory, "data"), providerUrl, syncUrl);
+        Console.WriteLine("TV relay:    " + tv.Start(8642) + "  (Enter = Koppelen op de tv, n = weigeren, pin 1234 / pin = pincode aan / uit)");
+        new Thread(() => { while (Console.ReadLine() is { } line) tv.Press(line); }) { IsBackground = true }.Start();
         Console.WriteLine("Ctrl+C stops.");
         Thread.Sleep(Timeout.Infinite);
     }
