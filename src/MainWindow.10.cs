@@ -134,6 +134,7 @@ sealed partial class MainWindow : Window
             try
             {
                 await FetchWithPin();
+                lastTvFetch = DateTime.Now;     // RefreshFromTv need not ask again right away
                 sync.Keys();
                 store.Save();
                 Status("");
