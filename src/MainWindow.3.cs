@@ -50,8 +50,9 @@ sealed partial class MainWindow : Window
     void JobsTick()
     {
         var now = DateTime.Now;
-        // A planned job whose stop time has passed can no longer be recorded.
-        foreach (var j in store.Jobs.Where(j => j.State == "gepland" && j.Stop <= now))
+        // A planned or queued live job whose stop time has passed can no longer be recorded (Run's
+        // CancelAfter would throw on the negative time left).
+        foreach (var j in store.Jobs.Where(j => (j.State == "gepland" || j.Live && j.State == "wacht") && j.Stop <= now))
         {
             j.State = "gemist";
             j.Note = "ALLETIA was niet open of de verbinding was bezet.";
@@ -369,8 +370,10 @@ sealed partial class MainWindow : Window
         {
             return false;
         }
-        // The cancel handler reads this flag to pause instead of stop.
+        // The cancel handler reads this flag to pause instead of stop. The player about to open
+        // holds the connection from now on, so the job's end does not start the queue again.
         pausing = true;
+        playerOnline = true;
         jobCts?.Cancel();
         return true;
     }

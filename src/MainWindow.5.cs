@@ -62,6 +62,8 @@ sealed partial class MainWindow
         try
         {
             await tv.Fetch();
+            // A fetch may bring a new sync secret.
+            sync.Keys();
             store.Save();
         }
         catch (Exception) { return; }
@@ -547,8 +549,8 @@ sealed partial class MainWindow
             if (SelectedGroup() is { } gid)
             {
                 var stars = store.Favs;
-                foreach (var ch in Ordered(all.Where(x => x.Cat == gid).ToList(), x => x.Key,
-                             store.ChanOrder.GetValueOrDefault(gid) ?? []))
+                // The own order, else the one the tv has (a pushed own order is kept there).
+                foreach (var ch in InGroup(gid, all))
                 {
                     chans.Items.Add(new ListBoxItem { Content = $"{ch.Num}   {ch.Name}" + (stars.Contains(ch.Key) ? "  ★" : ""), Tag = ch.Key });
                     cl.Add(ch);
@@ -579,15 +581,12 @@ sealed partial class MainWindow
             // selected. Otherwise it resets the folder order.
             if (SelectedGroup() is { } gid && chans.SelectedIndex >= 0)
             {
-                store.ChanOrder.Remove(gid);
-                store.Save();
-                PushChannels(gid);
+                // ResetOrder also tells the tv; a push of the removed order would send nothing.
+                ResetOrder(gid);
             }
             else
             {
-                store.GroupOrder.Clear();
-                store.Save();
-                PushGroups();
+                ResetOrder(null);
             }
 
             // A reset is followed by a full rebuild, because the stored order is gone and Ordered
@@ -662,7 +661,8 @@ sealed partial class MainWindow
             chans.Items.Clear();
             cl = [];
             gl.Clear();
-            foreach (var c in Ordered(cats, x => x.Id, store.GroupOrder))
+            // Once pushed, the own order lives in the tv's groups (PushGroups clears GroupOrder).
+            foreach (var c in Ordered(cats, x => x.Id, store.GroupOrder.Count > 0 ? store.GroupOrder : GuideGroups(cats).ConvertAll(g => g.Cat)))
             {
                 // An own name is stored under "g:" plus the folder id. An empty own name falls
                 // back to the source name, and own names are drawn in italics.

@@ -84,6 +84,8 @@ sealed partial class MainWindow : Window
             GuideRow.Marked.Clear();
             anchor = c;
             rows!.SelectedItem = c;
+            // GuideRow takes the press, so the row gets the keyboard focus Up/Down start from here.
+            (rows.ItemContainerGenerator.ContainerFromItem(c) as ListBoxItem)?.Focus();
             DateTime now = DateTime.Now;
             if (!open) { ShowDetails(c, p!); return; }
             // Opening a future programme toggles its reminder. A past one plays only when the

@@ -448,7 +448,7 @@ sealed partial class MainWindow : Window
         var cur = c;
         Open(ItemFor(cur), w =>
         {
-            w.Live = new LiveInfo(list, epg, () => cur, ch => ItemFor(cur = ch), ch => store.Favs.Contains(ch.Key), ch => { store.SetFav(ch.Key, !store.Favs.Contains(ch.Key)); store.Save(); });
+            w.Live = new LiveInfo(list, epg, () => cur, ch => Allowed(ch) ? ItemFor(cur = ch) : null!, ch => store.Favs.Contains(ch.Key), ch => { store.SetFav(ch.Key, !store.Favs.Contains(ch.Key)); store.Save(); });
             w.Zap = d =>
             {
                 // d is the step relative to the channel currently playing. Moving past either end

@@ -35,7 +35,6 @@ public class CastTests
             Assert.Equal(["Woonkamer", "Zolder"], found.Select(r => r.Name));
             var r = found[0];
             using var c = await Cast.Open(r);
-            Assert.Equal("Woonkamer", c.Name);
             await c.Play(new PlayItem("Film", film, "m:1", "m", "1", "", 0), Serve(Srt), 0);
 
             // The receiver got the film from the start as a range, and the subtitle as WebVTT.

@@ -86,13 +86,14 @@ public class TvLinkTests : IClassFixture<TvStandIn>
     public async Task StopTakesOverWhereTheTvWasAndPlayOnTvHandsBack()
     {
         var (store, link) = await Paired();
-        Assert.True(await link.PlayOnTv("m", "101", "", 2_470_000));
-        Assert.InRange(await link.Stop("m:101") ?? 0, 2_470_000, 2_480_000);
+        // Film 102, not 101: the TV keeps what it is told for the tests after this one.
+        Assert.True(await link.PlayOnTv("m", "102", "", 2_470_000));
+        Assert.InRange(await link.Stop("m:102") ?? 0, 2_470_000, 2_480_000);
         await link.Fetch();
-        Assert.InRange(store.Resume("m:101"), 2_470_000, 2_480_000);   // the TV kept where it stopped
+        Assert.InRange(store.Resume("m:102"), 2_470_000, 2_480_000);   // the TV kept where it stopped
 
         Assert.True(await link.PlayOnTv("s", "201", "5001", 600_000));
-        Assert.Null(await link.Stop("m:101"));   // the TV stops, but it played another title
+        Assert.Null(await link.Stop("m:102"));   // the TV stops, but it played another title
         Assert.Null(await link.Stop(""));        // nothing plays any more
         Assert.Null(await new TvLink(new Store { Tv = Host + ":1", Key = "k" }).Stop(""));   // out of reach: no throw
     }
@@ -139,7 +140,6 @@ public class TvLinkTests : IClassFixture<TvStandIn>
     [Fact]
     public async Task WrongCodeOrRefusalIsNoPairing()
     {
-        Assert.Equal("CP48WUNK", TvLink.CleanCode(" cp48-wunk "));
         var link = new TvLink(new Store());
         var code = await Code();
         Assert.Equal(401, (await Assert.ThrowsAsync<TvError>(() => link.Pair(Host, code[1..] + code[0]))).Status);

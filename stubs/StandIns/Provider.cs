@@ -1,7 +1,8 @@
 // Stand-in for the IPTV provider (an Xtream Codes panel) that src/Xtream.cs and the player talk to.
 // It serves the small catalogue in data/provider.json: player_api.php (the login reply, and the
-// get_* list and info actions, lists filtered on category_id), xmltv.php (a gzipped guide of a day
-// around the moment it started, for the channels with an epg_channel_id) and the stream paths
+// get_* list and info actions, lists filtered on category_id), xmltv.php (a gzipped guide from the
+// longest catch-up window before the moment it started to a day after, for the channels with an
+// epg_channel_id) and the stream paths
 // /movie/, /series/, /live/ and /timeshift/, which all answer with the bytes of data/clip.ts (MPEG-TS
 // null packets), with Range support. Subtitle files named in the info come from data/subs/.
 // Wrong credentials get auth 0, as a provider answers.
@@ -15,9 +16,8 @@ using System.Text.RegularExpressions;
 
 namespace StandIns;
 
-public class Provider(string dataDir)
+public class Provider(string dataDir) : Server
 {
-    readonly HttpListener http = new();
     readonly JsonObject data = (JsonObject)JsonNode.Parse(File.ReadAllText(Path.Combine(dataDir, "provider.json")))!;
     readonly byte[] clip = File.ReadAllBytes(Path.Combine(dataDir, "clip.ts"));
     byte[] guide = [];
@@ -25,35 +25,13 @@ public class Provider(string dataDir)
     internal string User => (string)data["user"]!;
     internal string Pass => (string)data["pass"]!;
 
-    public string Start(int port = 0)
+    public override string Start(int port = 0)
     {
-        if (port == 0)
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        }
         guide = Guide(DateTime.UtcNow);
-        var url = $"http://127.0.0.1:{port}/";
-        http.Prefixes.Add(url);
-        http.Start();
-        _ = Task.Run(Loop);
-        return url;
+        return base.Start(port);
     }
 
-    public void Stop() { try { http.Stop(); http.Close(); } catch (ObjectDisposedException) { } }
-
-    async Task Loop()
-    {
-        while (http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await http.GetContextAsync(); }
-            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => Handle(ctx));
-        }
-    }
-
-    void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerContext ctx)
     {
         var (req, res) = (ctx.Request, ctx.Response);
         try
@@ -152,18 +130,20 @@ public class Provider(string dataDir)
         res.OutputStream.Write(body, (int)from, (int)(to - from + 1));
     }
 
-    // Programmes of 30, 60 and 90 minutes in turn, from 12 hours before the hour to 12 hours after.
+    // Programmes of 30, 60 and 90 minutes in turn, from the longest catch-up window (in days) before
+    // the hour to a day after it, so yesterday evening is in it wherever the pc's clock stands.
     byte[] Guide(DateTime utc)
     {
         var titles = data["titles"]!.AsArray().Select(S).ToArray();
-        var from = new DateTime(utc.Year, utc.Month, utc.Day, utc.Hour, 0, 0, DateTimeKind.Utc).AddHours(-12);
+        var days = data["live_streams"]!.AsArray().Where(n => S(n!["tv_archive"]) == "1").Max(n => int.Parse(S(n!["tv_archive_duration"])));
+        var from = new DateTime(utc.Year, utc.Month, utc.Day, utc.Hour, 0, 0, DateTimeKind.Utc).AddDays(-days);
         var chans = data["live_streams"]!.AsArray().Select(n => (Id: S(n!["epg_channel_id"]), Name: S(n["name"]))).Where(c => c.Id != "").ToList();
         var x = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<tv generator-info-name=\"StandIns\">\n");
         foreach (var c in chans) x.Append($"<channel id=\"{SecurityElement.Escape(c.Id)}\"><display-name>{SecurityElement.Escape(c.Name)}</display-name></channel>\n");
         static string T(DateTime t) => t.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + " +0000";
         var i = 0;
         foreach (var c in chans)
-            for (var t = from; t < from.AddHours(24); i++)
+            for (var t = from; t < from.AddDays(days + 1); i++)
             {
                 var stop = t.AddMinutes(30 * (1 + i % 3));
                 var title = SecurityElement.Escape(titles[i % titles.Length]);

@@ -9,42 +9,14 @@ using System.Text.Json.Nodes;
 
 namespace StandIns;
 
-public class SyncRelay(int page = 500)
+public class SyncRelay(int page = 500) : Server
 {
     record Row(long Seq, string K, long Ts, string V);
 
-    readonly HttpListener http = new();
     readonly Dictionary<string, Dictionary<string, Row>> accounts = [];
     long seq;
 
-    public string Start(int port = 0)
-    {
-        if (port == 0)
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        }
-        var url = $"http://127.0.0.1:{port}/";
-        http.Prefixes.Add(url);
-        http.Start();
-        _ = Task.Run(Loop);
-        return url;
-    }
-
-    public void Stop() { try { http.Stop(); http.Close(); } catch (ObjectDisposedException) { } }
-
-    async Task Loop()
-    {
-        while (http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await http.GetContextAsync(); }
-            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => Handle(ctx));
-        }
-    }
-
-    void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerContext ctx)
     {
         var res = ctx.Response;
         try

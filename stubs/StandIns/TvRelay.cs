@@ -16,13 +16,12 @@ using System.Text.Json.Nodes;
 
 namespace StandIns;
 
-public class TvRelay(string dataDir, string providerUrl, string syncUrl)
+public class TvRelay(string dataDir, string providerUrl, string syncUrl) : Server
 {
     class Pairing { public string Name = "", State = "wait", Key = ""; public DateTime Until; }
 
     record Playing(string Key, string Type, string Sid, long Pos, DateTime Since);
 
-    readonly HttpListener http = new();
     readonly Dictionary<string, Pairing> pairings = [];
     readonly HashSet<string> keys = [];
     JsonObject tv = [];          // the desktop snapshot, less parental control
@@ -30,7 +29,7 @@ public class TvRelay(string dataDir, string providerUrl, string syncUrl)
     string code = "", pin = "";
     Playing? playing;
 
-    public string Start(int port = 0)
+    public override string Start(int port = 0)
     {
         tv = JsonNode.Parse(File.ReadAllText(Path.Combine(dataDir, "tv.json")))!.AsObject();
         foreach (var p in tv["playlists"]!.AsArray()) p!["url"] = providerUrl;
@@ -38,20 +37,10 @@ public class TvRelay(string dataDir, string providerUrl, string syncUrl)
         pin = (string?)tv["parental"]!["pin"] ?? "";
         portalOrder = tv["tv_groups"]!.AsArray().Select(g => (string)g!["id"]!).ToList();
         code = Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
-        if (port == 0)
-        {
-            var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
-        }
-        var url = $"http://127.0.0.1:{port}/";
-        http.Prefixes.Add(url);
-        http.Start();
+        var url = base.Start(port);
         Console.WriteLine("TV: op een pc: typ de code " + code);
-        _ = Task.Run(Loop);
         return url;
     }
-
-    public void Stop() { try { http.Stop(); http.Close(); } catch (ObjectDisposedException) { } }
 
     /// <summary>A key on the TV's remote, as a console line: "" Koppelen, "n" refuse, "pin 1234" / "pin" parental PIN on / off.</summary>
     public void Press(string line)
@@ -68,18 +57,7 @@ public class TvRelay(string dataDir, string providerUrl, string syncUrl)
         }
     }
 
-    async Task Loop()
-    {
-        while (http.IsListening)
-        {
-            HttpListenerContext ctx;
-            try { ctx = await http.GetContextAsync(); }
-            catch (Exception e) when (e is HttpListenerException or ObjectDisposedException or InvalidOperationException) { return; }
-            _ = Task.Run(() => Handle(ctx));
-        }
-    }
-
-    void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerContext ctx)
     {
         var res = ctx.Response;
         try
