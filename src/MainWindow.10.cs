@@ -309,7 +309,7 @@ sealed partial class MainWindow : Window
     async Task<bool> OfferUpdate()
     {
         update = await Update.CheckAsync();
-        if (update == null) return false;
+        if (update == null || !(Update.StagedVersion > Update.Current)) return false;   // not downloaded: nothing to install on close
         Status($"Versie {update["version"]} staat klaar en wordt geïnstalleerd bij het afsluiten.");
         return true;
     }

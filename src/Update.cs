@@ -189,7 +189,7 @@ internal static class Update
     }
 
     // The version of the downloaded exe, or null when none waits.
-    static Version? StagedVersion =>
+    public static Version? StagedVersion =>
         File.Exists(Staged) && File.Exists(Staged + ".version") ? Version.Parse(File.ReadAllText(Staged + ".version")) : null;
 
     static async Task Stage(JsonObject m)

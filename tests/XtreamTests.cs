@@ -143,6 +143,10 @@ public class XtreamTests(ProviderFixture f) : IClassFixture<ProviderFixture>
         var start = TimeZoneInfo.ConvertTime(past.Start, TimeZoneInfo.Local, TimeZoneInfo.FindSystemTimeZoneById("Europe/Amsterdam"));
         Assert.Equal(f.Url + $"timeshift/{f.User}/{f.Pass}/{(int)(past.Stop - past.Start).TotalMinutes}/{start:yyyy-MM-dd:HH-mm}/1.ts", x.ArchiveUrl(chans[0], past));
         Assert.Equal(f.Url + $"live/{f.User}/{f.Pass}/4.ts", x.LiveUrl(chans[3]));
+        // The provider plays what these addresses ask for.
+        using var http = new HttpClient();
+        Assert.True((await http.GetAsync(x.ArchiveUrl(chans[0], past))).IsSuccessStatusCode);
+        Assert.True((await http.GetAsync(x.LiveUrl(chans[3]))).IsSuccessStatusCode);
     }
 
     [Fact]
@@ -153,6 +157,8 @@ public class XtreamTests(ProviderFixture f) : IClassFixture<ProviderFixture>
         var x = X();
         var film = (await x.Items("m", "10"))[2];   // no container_extension: mp4
         Assert.Equal(f.Url + $"movie/{f.User}/{f.Pass}/105.mp4", x.FilmUrl(film));
+        using var http = new HttpClient();
+        Assert.True((await http.GetAsync(x.FilmUrl(film))).IsSuccessStatusCode);
     }
 
     [Fact]

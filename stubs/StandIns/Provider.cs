@@ -3,8 +3,8 @@
 // get_* list and info actions, lists filtered on category_id), xmltv.php (a gzipped guide from the
 // longest catch-up window before the moment it started to a day after, for the channels with an
 // epg_channel_id) and the stream paths
-// /movie/, /series/, /live/ and /timeshift/, which all answer with the bytes of data/clip.ts (MPEG-TS
-// null packets), with Range support. Subtitle files named in the info come from data/subs/.
+// /movie/, /series/, /live/ and /timeshift/, which all answer with the bytes of data/clip.ts (MPEG-TS:
+// a 90 s black, silent clip), with Range support. Subtitle files named in the info come from data/subs/.
 // Wrong credentials get auth 0, as a provider answers.
 using System.Globalization;
 using System.IO.Compression;
