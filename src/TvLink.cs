@@ -116,7 +116,7 @@ internal sealed class TvLink(Store store)
     {
         if (store.Tv == "" || store.Key == "") throw new InvalidOperationException("Niet gekoppeld met een tv");
         var (status, d) = await Call(store.Tv, HttpMethod.Get, "desktop", extra: pin != null ? ("X-ALLETIA-Pin", pin)
-            : store.PinHash != "" ? ("X-ALLETIA-Pin-Hash", store.PinHash) : null).ConfigureAwait(false);
+            : store.PinHash != "" ? ("X-ALLETIA-Pin-Hash", store.PinHash) : null);   // Apply fills the store on the caller's (UI) thread
         if (status / 100 != 2) throw new TvError(status, S(d?["error"]));
         if (d is JsonObject o) Apply(o, pin);
     }
@@ -199,7 +199,7 @@ internal sealed class TvLink(Store store)
     /// <summary>Tells the TV to forget this pc (best effort), then forgets the pairing here; the caller saves.</summary>
     public async Task Unpair()
     {
-        try { await Call(store.Tv, HttpMethod.Post, "unpair", new JsonObject(), timeoutMs: 3000).ConfigureAwait(false); }
+        try { await Call(store.Tv, HttpMethod.Post, "unpair", new JsonObject(), timeoutMs: 3000); }   // store.Unpair on the caller's thread
         catch (Exception) { }   // the TV may be off: this pc lets go all the same
         store.Unpair();
     }
