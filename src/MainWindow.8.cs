@@ -192,30 +192,7 @@ sealed partial class MainWindow : Window
             HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
             Style = (Style)FindResource("Primary"),
         };
-        async void sendFeedback()
-        {
-            // Messages under five characters after trimming are refused locally without a network
-            // call.
-            if (msg.Text.Trim().Length < 5)
-            {
-                said.Text = "Schrijf iets meer.";
-                return;
-            }
-            // The button is disabled during sending to stop duplicate submissions and re-enabled
-            // whatever the outcome.
-            send.IsEnabled = false;
-            said.Text = "Versturen…";
-            // Maps the visible label back to its code; this relies on labels in kinds being
-            // unique.
-            var result = await Feedback.Send(kinds.First(k => k.Item2 == (string)kind.SelectedItem).Item1, msg.Text.Trim(), contact.Text.Trim(), store.Key);
-            // Any 2xx status counts as sent, e.g. 204 / 100 == 2; 429 gets its own message and
-            // everything else is treated as a connection problem.
-            said.Text = result / 100 == 2 ? "Bedankt! Je bericht is verstuurd." : result == 429 ? "Te veel berichten, probeer het later opnieuw." : "Versturen lukt niet. Controleer de internetverbinding.";
-            // The text is kept on failure so the user can retry without retyping.
-            if (result / 100 == 2) msg.Text = "";
-            send.IsEnabled = true;
-        }
-        send.Click += (_, _) => sendFeedback();
+        send.Click += (_, _) => SendFeedback(kinds, kind, msg, contact, said, send);
         panel.Children.Add(kind);
         panel.Children.Add(msg);
         panel.Children.Add(Label("Contact (niet verplicht)"));
