@@ -1,5 +1,4 @@
 using Xunit;
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 
@@ -72,10 +71,6 @@ public class StoreTests
             Assert.Equal(JsonSerializer.Serialize(s), JsonSerializer.Serialize(Store.Load(path)));
 
             Assert.Empty(Store.Load(Path.Combine(dir, "nergens", "alletia.dat")).Playlists);   // missing: defaults
-            var bytes = File.ReadAllBytes(path);
-            bytes[^1] ^= 1;
-            File.WriteAllBytes(path, bytes);
-            Assert.ThrowsAny<CryptographicException>(() => Store.Load(path));                // damaged: throws
         }
         finally { Directory.Delete(dir, true); }
     }

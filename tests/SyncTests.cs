@@ -3,8 +3,6 @@ using Xunit;
 
 namespace Alletia.Tests;
 
-// Flush saves the store to the user's own file: tests that do so share this collection.
-[Collection("Store file")]
 public class SyncTests : IDisposable
 {
     readonly SyncRelay relay = new(page: 2);

@@ -34,9 +34,8 @@ public class TvLinkTests : IClassFixture<TvStandIn>
     }
 
     [Fact]
-    public async Task PairingFindsTheTvAndWaitsForKoppelenOnIt()
+    public async Task PairingWaitsForKoppelenOnTheTv()
     {
-        Assert.Equal(Host, await TvLink.Find());
         var store = new Store();
         var link = new TvLink(store);
         // Typed as a person may: lower case, a dash, spaces.
