@@ -11,7 +11,8 @@ static class TestFolders
     internal static void Init()
     {
         var root = Directory.CreateTempSubdirectory("alletia-tests").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        // GetFolderPath answers "" for a folder that does not exist, so both are made first.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
     }
 }
