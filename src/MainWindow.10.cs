@@ -135,7 +135,6 @@ sealed partial class MainWindow : Window
             {
                 await FetchWithPin();
                 lastTvFetch = DateTime.Now;     // RefreshFromTv need not ask again right away
-                sync.Keys();
                 store.Save();
                 Status("");
             }

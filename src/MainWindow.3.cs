@@ -409,7 +409,7 @@ sealed partial class MainWindow : Window
             return;
         }
         var (dir, subFiles, _) = pick.Value;
-        string ext = e == null ? (v.Ext == "" ? "mp4" : v.Ext) : e.Ext;
+        string ext = e == null ? (v.Ext == "" ? "mp4" : v.Ext) : (e.Ext == "" ? "mp4" : e.Ext);
         // A download has no end time; only live jobs use Stop.
         store.Jobs.Add(new Job(Guid.NewGuid().ToString("N"), "dl", title,
             e == null ? xt.FilmUrl(v) : xt.EpisodeUrl(e),

@@ -84,8 +84,7 @@ sealed partial class MainWindow : Window
                 store.Tv = host; store.Save(null);
                 Status("TV gekoppeld");
                 await FetchWithPin();
-                // A fetch may bring a new sync secret.
-                sync.Keys(); store.Save();
+                store.Save();
                 Ready();
             }
             catch (TvError e) when (e.Status is 423 or 401)
@@ -454,7 +453,7 @@ sealed partial class MainWindow : Window
                 // d is the step relative to the channel currently playing. Moving past either end
                 // returns null and leaves cur unchanged.
                 int i = list.FindIndex(x => x.Key == cur.Key) + d;
-                if (i < 0 || i >= list.Count) return null;
+                if (i < 0 || i >= list.Count || !Allowed(list[i])) return null;
                 cur = list[i];
                 // Zapping remembers the channel as the last watched one.
                 return ItemFor(cur);
