@@ -261,7 +261,7 @@ internal sealed partial class MainWindow : Window {
 
         /// <summary>Zenders en mappen één keer ophalen; lukt dat niet, dan blijft het scherm leeg.</summary>
         public async void Load(object sender, RoutedEventArgs e) {
-            // Loading happens only once: a filled channel list or a missing api skips it.
+            // Loading happens only once: a filled channel list or no Xtream connection (Main.xt) skips it.
             if (All.Count > 0 || Main.xt == null) return;
             try {
                 All = await Main.Lineup();

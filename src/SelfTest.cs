@@ -91,11 +91,11 @@ internal static class SelfTest
             ("m:1", new Position(Pos: 100000, Dur: 7200000, Ts: 1, Type: "m", Sid: "1")),
             ("e:9", new Position(Pos: 50000, Dur: 0, Ts: 5, Type: "s", Sid: "3")),
         ]);
-        // This TV position has Changed 1, older than the local save, so the local 41:10 must
+        // This TV position has Ts 1, older than the local save, so the local 41:10 must
         // survive the merge.
         Check(s.Resume("m:1") == 2470000, "een oudere tv-positie overschrijft niet");
         Check(s.Resume("e:9") == 50000, "een nieuwe tv-positie komt erbij");
-        // Changed set to long.MaxValue guarantees this entry is newer than any local timestamp, so
+        // Ts set to long.MaxValue guarantees this entry is newer than any local timestamp, so
         // it has to win.
         s.Merge([("m:1", new Position(Pos: 60000, Dur: 7200000, Ts: long.MaxValue, Type: "m", Sid: "1"))]);
         Check(s.Resume("m:1") == 60000, "een nieuwere tv-positie wint");
@@ -263,7 +263,7 @@ internal static class SelfTest
 
         // Gegevens en sleutels van de tv ophalen.
         link.Fetch().Wait();
-        // The result is discarded; only the side effect of fetching keys matters here.
+        // The fetch may bring a new sync secret: the keys are made again from it.
         sync.Keys();
         store.Save();
         Console.WriteLine($"sync {(sync.On ? "aan" : "uit")} via {store.SyncUrl}, profiel {store.Profile}");
