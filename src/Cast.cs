@@ -71,7 +71,7 @@ sealed class Cast : IDisposable
         {
             ContentUrl = root + (live ? "live.mp4" : "vod?" + Environment.TickCount64),
             ContentType = !live && it.Url.EndsWith(".mkv", StringComparison.OrdinalIgnoreCase) ? "video/x-matroska" : "video/mp4",
-            StreamType = live ? StreamType.Buffered : StreamType.Live,
+            StreamType = live ? StreamType.Live : StreamType.Buffered,
             Metadata = new() { Title = it.Title },
             Tracks = vtt == "" ? null : [new Track { TrackId = 1, Type = TrackType.TEXT, Subtype = TextTrackType.SUBTITLES, Name = "Ondertitel", TrackContentId = root + "sub.vtt", TrackContentType = "text/vtt" }],
         };

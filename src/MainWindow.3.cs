@@ -483,7 +483,7 @@ sealed partial class MainWindow : Window
 
         DateTime nu = DateTime.Now.Date;
         // The guide reaches back as far as the longest archive, from 1 to 7 days.
-        GuideRow.From = nu.AddDays(-Math.Clamp(all.Max(c => c.ArchiveDays), 1, 7));
+        GuideRow.From = nu.AddDays(-Math.Clamp(all.Max(c => (int?)c.ArchiveDays) ?? 0, 1, 7));
         GuideRow.To = DateTime.Now.AddDays(2);
         GuideRow.Epg = epg;
         var time = new Ruler { Height = 30 };

@@ -425,6 +425,6 @@ internal sealed partial class MainWindow : Window
 
     /// <summary>The visible rows of a list as ascending indices into its source; the view is filtered, so source indices are not view positions.</summary>
     internal static List<int> SelectedRows(ListBox lb) => lb.SelectedItems.Cast<object>()
-        .Select(x => ((System.Windows.Data.CollectionView)lb.Items).IndexOf(x))
+        .Select(x => lb.ItemsSource is System.Collections.IList source ? source.IndexOf(x) : lb.Items.IndexOf(x))
         .Where(i => i >= 0).OrderBy(i => i).ToList();
 }

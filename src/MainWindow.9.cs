@@ -89,9 +89,9 @@ sealed partial class MainWindow : Window
             DateTime now = DateTime.Now;
             if (!open) { ShowDetails(c, p!); return; }
             // Opening a future programme toggles its reminder. A past one plays only when the
-            // channel has an archive, otherwise nothing happens. Anything else plays live.
+            // channel's archive still holds it, otherwise nothing happens. Anything else plays live.
             if (p != null && p.Start > now) { agv!.ToggleReminder(c, p); ShowDetails(c, p); }
-            else if (p != null && p.Stop <= now) { if (c.ArchiveDays > 0) agv!.PlayArchive(c, p!); }
+            else if (p != null && p.Stop <= now) { if (c.ArchiveDays > 0 && p.Start >= now.AddDays(-c.ArchiveDays)) agv!.PlayArchive(c, p!); }
             else agv!.PlayLive(c, shown);
         }
         internal void EditChannelName(Channel c, FrameworkElement row)

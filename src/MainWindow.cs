@@ -188,9 +188,13 @@ sealed partial class MainWindow : Window
             {
                 right.Child = Text("Laden…", 16, "Steen");
                 var cat = xt.IdOf(it);
-                right.Child = cat == ""
-                    ? Text("Categorie niet gevonden.", 16, "Steen")
-                    : Posters(Sorted(await xt.Items(type, cat)), () => ShowBrowse(type));
+                try
+                {
+                    right.Child = cat == ""
+                        ? Text("Categorie niet gevonden.", 16, "Steen")
+                        : Posters(Sorted(await xt.Items(type, cat)), () => ShowBrowse(type));
+                }
+                catch { right.Child = Text("Laden lukt niet. Controleer de internetverbinding.", 16, "Steen"); }
             }
         }
         cats.SelectionChanged += async (_, _) => await ShowCat();

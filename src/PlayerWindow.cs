@@ -372,12 +372,12 @@ internal sealed class PlayerWindow : Window
         // The start offset applies only to local playback. During a cast, Recast passes StartMs to
         // the device itself.
         if (it.StartMs > 0 && cast == null)
-            mpv.Set("start", (it.StartMs / 1000.0).ToString(CultureInfo.InvariantCulture));
+            mpv?.Set("start", (it.StartMs / 1000.0).ToString(CultureInfo.InvariantCulture));
         Show("Laden…");
         Wake();
         // Tijdens het casten speelt het nieuwe item op het apparaat.
         if (cast != null) _ = Recast(it);
-        else mpv.Command("loadfile", it.Url);
+        else mpv?.Command("loadfile", it.Url);
     }
 
     private void OnLoaded(bool ok)
@@ -991,8 +991,9 @@ internal sealed class PlayerWindow : Window
     private async Task HandBack()
     {
         if (mpv == null) return;
-        // The position is in milliseconds. Before playback starts, the stored start is passed on.
-        long pos = started ? (long)(mpv.GetNum("time-pos") * 1000) : item.StartMs;
+        // The position is in milliseconds, from the device while casting. Before playback starts,
+        // the stored start is passed on.
+        long pos = started ? (long)((cast?.Position ?? mpv.GetNum("time-pos")) * 1000) : item.StartMs;
         // The flag is set before Close, so code reacting to the close can already see the
         // handover.
         HandedBack = true;

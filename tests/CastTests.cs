@@ -40,6 +40,7 @@ public class CastTests
             // The receiver got the film from the start as a range, and the subtitle as WebVTT.
             var media = r.Status!.Media!;
             Assert.Equal("video/x-matroska", media.ContentType);
+            Assert.Equal(StreamType.Buffered, media.StreamType);
             Assert.Equal(2, r.Requests.Count);
             var f = r.Requests[0];
             Assert.Equal((206, "bytes 0-199999/200000"), (f.Code, f.ContentRange));
