@@ -189,7 +189,7 @@ sealed partial class MainWindow : Window
             };
             // Restoring the order is offered only when a custom order exists, either saved for
             // this group or kept as a TV order under its name.
-            if (id != "@hist") m.Add(("Zendervolgorde herstellen", agv!.store.ChanOrder.ContainsKey(id) || agv.TvName(id) is string t && t != "@fav" && agv.store.TvOrders.ContainsKey(t) ? () => { agv!.store.ChanOrder.Remove(id); agv.store.Save(); agv.ResetOrder(id); ReselectGroup(); } : null));
+            if (id != "@hist") m.Add(("Zendervolgorde herstellen", agv!.store.ChanOrder.ContainsKey(id) || agv.TvName(id) is string t && t != "@fav" && agv.store.TvOrders.ContainsKey(t) ? () => { agv!.ResetOrder(id); ReselectGroup(); } : null));
             m.Add(("Naam wijzigen", id.StartsWith('@') ? null : () => EditGroupName(item)));
             m.Add(("Volgorde aanpassen in Instellingen", agx ??= OpenChannelSettings));
             MainWindow.Menu(groups!, m);
