@@ -8,7 +8,7 @@ sealed partial class MainWindow : Window
 {
     /// <summary>
     /// The live guide's state. ShowLive creates one per visit and fills these in; the handlers in
-    /// MainWindow.9.cs read them.
+    /// MainWindow.LiveGuide.cs read them.
     /// </summary>
     sealed partial class dn
     {
