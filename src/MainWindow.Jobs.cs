@@ -459,15 +459,15 @@ sealed partial class MainWindow : Window
 
         var groups = new ListBox { FontSize = 15, SelectionMode = SelectionMode.Extended };
         GuideRow.Marked.Clear();
-        var d = new dn { agv = this, groups = groups, all = all };
+        var d = new LiveGuide { main = this, groups = groups, all = all };
         GuideRow.Selected = (null, null);
         GuideRow.Head = Math.Clamp(store.Widths.GetValueOrDefault("head", 250), 150, 520);
         Ruler.Dragged = () => { SaveWidths(); Place(); };
         groups.Items.Add(new ListBoxItem { Content = "Favorieten", Tag = "@fav" });
         groups.Items.Add(new ListBoxItem { Content = "Geschiedenis", Tag = "@hist" });
         groups.Items.Add(new ListBoxItem { Content = "Alle kanalen", Tag = "@all" });
-        var GL = GuideGroups(cats);
-        foreach (var (k, name) in GL)
+        var groupList = GuideGroups(cats);
+        foreach (var (k, name) in groupList)
         {
             groups.Items.Add(new ListBoxItem { Content = Icons.Tagged(name, 15), Tag = k });
         }
@@ -481,9 +481,9 @@ sealed partial class MainWindow : Window
         var info = Stack([title, when, desc, buttons]);
         info.Height = 190;
 
-        DateTime nu = DateTime.Now.Date;
+        DateTime today = DateTime.Now.Date;
         // The guide reaches back as far as the longest archive, from 1 to 7 days.
-        GuideRow.From = nu.AddDays(-Math.Clamp(all.Max(c => (int?)c.ArchiveDays) ?? 0, 1, 7));
+        GuideRow.From = today.AddDays(-Math.Clamp(all.Max(c => (int?)c.ArchiveDays) ?? 0, 1, 7));
         GuideRow.To = DateTime.Now.AddDays(2);
         GuideRow.Epg = epg;
         var time = new Ruler { Height = 30 };
@@ -507,7 +507,7 @@ sealed partial class MainWindow : Window
         bar.ValueChanged += (_, _) => Place();
         rows.SizeChanged += (_, _) => Place();
         rows.PreviewMouseWheel += d.OnGuideWheel;
-        d.title = title; d.when = when; d.desc = desc; d.buttons = buttons; d.bar = bar; d.rows = rows; d.gl = GL;
+        d.title = title; d.when = when; d.desc = desc; d.buttons = buttons; d.bar = bar; d.rows = rows; d.groupList = groupList;
         groups.SelectionChanged += d.OnGroupSelected;
         GuideRow.HasReminder = HasReminder;
         GuideRow.Pick = (c, p, full) => SelectRow(c, p, full);
@@ -576,11 +576,11 @@ sealed partial class MainWindow : Window
         groups.SelectedIndex = store.Favs.Count > 0 ? 0 : store.History.Count > 0 ? 1 : 3;
         rows.Loaded += (_, _) => ShowHour();
 
-        // Names the guide page uses for the dn handlers.
-        void Place() => d.ahc();
+        // Names the guide page uses for the LiveGuide handlers.
+        void Place() => d.FitBar();
         void SaveWidths() { store.Widths["head"] = GuideRow.Head; store.Save(); }
         void SelectRow(Channel c, Prog p, bool full) => d.PickProgram(c, p, full);
         // The first draw and "Spring naar nu" put now at a third of the visible width.
-        void ShowHour() { d.ahc(); d.agz((DateTime.Now - GuideRow.From).TotalMinutes * GuideRow.Px - bar.ViewportSize * 0.35); rows.Focus(); }
+        void ShowHour() { d.FitBar(); d.ScrollTo((DateTime.Now - GuideRow.From).TotalMinutes * GuideRow.Px - bar.ViewportSize * 0.35); rows.Focus(); }
     }
 }

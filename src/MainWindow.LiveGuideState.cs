@@ -10,9 +10,9 @@ sealed partial class MainWindow : Window
     /// The live guide's state. ShowLive creates one per visit and fills these in; the handlers in
     /// MainWindow.LiveGuide.cs read them.
     /// </summary>
-    sealed partial class dn
+    sealed partial class LiveGuide
     {
-        internal MainWindow? agv;
+        internal MainWindow? main;
         /// <summary>Horizontal scroll bar under the rows; its value is the guide's x offset in pixels.</summary>
         internal ScrollBar? bar;
         internal TextBlock? title, when, desc;
@@ -23,23 +23,21 @@ sealed partial class MainWindow : Window
         internal Channel? anchor;
         internal ListBox? rows, groups;
         /// <summary>The real groups after the three built-in ones: category id and shown name.</summary>
-        internal List<(string id, string name)>? gl;
+        internal List<(string id, string name)>? groupList;
         internal List<Channel>? all;
-        internal Func<object, int>? agw;
-        internal Action? agx;
 
         /// <summary>Scrolls the guide so that x (pixels from GuideRow.From) is at the left edge.</summary>
-        internal void agz(double x)
+        internal void ScrollTo(double x)
         {
             bar!.Value = Math.Clamp(x, bar.Minimum, bar.Maximum);
-            ahc();
+            FitBar();
         }
 
         /// <summary>
         /// Fits the scroll bar to the guide's whole time span and the width the programme area has
         /// now, and repaints the rows and the ruler at the bar's position.
         /// </summary>
-        internal void ahc()
+        internal void FitBar()
         {
             double view = Math.Max(0, rows!.ActualWidth - GuideRow.Head);
             double total = (GuideRow.To - GuideRow.From).TotalMinutes * GuideRow.Px;
