@@ -1,33 +1,14 @@
 using System;
-using System.Buffers;
-using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Net.Http;
-using System.Net.Sockets;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using System.Windows.Shapes;
-using System.Windows.Threading;
-using Microsoft.Win32;
-using System.Runtime.InteropServices;
-using WF = System.Windows.Forms;
-using TextData = System.Windows.Documents.TextElement;
-using Line = System.Windows.Shapes.Line;
-using Path = System.Windows.Shapes.Path;
-using Media = System.Windows.Controls.MediaElement;
-using Sharpcaster;
-using Sharpcaster.Models.Chromecast;
-using Sharpcaster.Models.Media;
 using System.Windows.Controls;
 using System.Linq;
-using System.Net.NetworkInformation;
 
 namespace Alletia;
 

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Automation;

@@ -1,23 +1,14 @@
 using System.Globalization;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using Microsoft.Win32;
-using Sharpcaster;
-using Sharpcaster.Interfaces;
-using Sharpcaster.Models;
-using Sharpcaster.Models.ChromecastStatus;
-using Sharpcaster.Models.Media;
 
 namespace Alletia;
 

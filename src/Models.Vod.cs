@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.IO.Compression;
-using System.Text.Json;
 
 namespace Alletia;
 

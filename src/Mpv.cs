@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
-using System.Windows;
 using System.Windows.Interop;
 namespace Alletia;
 
