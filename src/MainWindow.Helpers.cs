@@ -170,7 +170,7 @@ internal sealed partial class MainWindow : Window {
         public void MoveGroups(List<int> from, int to) {
             // The first two rows (Favorieten, Alle kanalen) are fixed, so a move touching them or
             // landing on them is ignored; the remaining indices are shifted by two to address
-            // GroupList. Moving rows 3 and 4 up gives from {1, 2} and target 1 in GroupList.
+            // GroupList. Moving the rows at indices 3 and 4 up gives from {1, 2} and target 0 in GroupList.
             if (from.Count == 0 || from.Any(i => i < 2) || to < 2 || to >= Groups.Items.Count) return;
             Main.store.GroupOrder = MoveMany(GroupList, from.Select(i => i - 2).ToList(), to - 2, g => g.Id);
             Main.store.Save(null);

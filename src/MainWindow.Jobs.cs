@@ -497,7 +497,7 @@ sealed partial class MainWindow : Window
             VisualTree = new FrameworkElementFactory(typeof(ContentPresenter)),
         }));
         rowStyle.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
-        // The style replaces the item template with a bare presenter.
+        // The style replaces the ListBoxItem's own template with a bare presenter.
         rows.ItemContainerStyle = rowStyle; // anders kleurt elke zenderrij bij selecteren of focus opeens
         bar.ValueChanged += (_, _) => Place();
         rows.SizeChanged += (_, _) => Place();

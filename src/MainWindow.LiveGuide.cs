@@ -172,7 +172,7 @@ sealed partial class MainWindow : Window
             if (MainWindow.ItemAt(groups!, e.OriginalSource) is not ListBoxItem item || item.Tag is not string id) return;
             if (!groups.SelectedItems.Contains(item)) groups.SelectedItem = item;
             // Selected groups are turned into sorted list positions so the menu can check the
-            // first and last of the block. The delegate is created once and reused.
+            // first and last of the block.
             List<int> set = groups.SelectedItems.Cast<object>().Select(GroupIndex).OrderBy(x => x).ToList();
             List<(string, Action?)> m = new() {
                 ("Map omhoog", set[0] > 3 ? () => MoveGroups(set, set[0] - 1) : null),

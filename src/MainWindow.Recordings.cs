@@ -11,7 +11,7 @@ namespace Alletia;
 
 sealed partial class MainWindow : Window
 {
-    #region диалог сохранения
+    #region Save dialog
 
     (string Dir, List<SubFile> Subs, bool AllSubs)? AskSave(string action, string title, string dir, List<SubFile>? subs)
     {
@@ -32,11 +32,11 @@ sealed partial class MainWindow : Window
         var stack = Stack(Text(title, 18), Label("Opslaan in"), folder, change);
         var checks = new List<(CheckBox Box, SubFile Sub)>();
 
-        // все ondertitels opslaan (= recSubs): TS и MKV pakken ze allemaal mee
+        // all subtitles (= RecSubs): TS and MKV take them all along
         var allCb = new CheckBox { IsChecked = store.RecSubs, Margin = new Thickness(0, 8, 0, 0), Content = new TextBlock { Text = "Ondertitels meenemen (als de zender ze uitzendt)", TextWrapping = TextWrapping.Wrap, MaxWidth = 360 } };
         if (subs == null)
         {
-            // только запись: всё зависит от выбранного формата
+            // recording only: everything depends on the chosen format
             stack.Children.Add(Label("Ondertitels"));
             stack.Children.Add(allCb);
             stack.Children.Add(Text(store.RecFormat switch
@@ -95,12 +95,12 @@ sealed partial class MainWindow : Window
 
     #endregion
 
-    #region запись live
+    #region Live recording
 
     void Record(Channel c, Prog p, List<Channel> list)
     {
         var now = DateTime.Now;
-        // уже записывается → повторное нажатие отменяет
+        // already recording → pressing again cancels
         var existing = RecordingOf(c, p);
         // Pressing Opnemen again on a programme that is already planned, queued or recording
         // cancels it instead of adding a second job.
@@ -117,7 +117,7 @@ sealed partial class MainWindow : Window
 
         // A programme whose end has passed is fetched from the archive URL as a whole; a live or
         // future one uses the live URL.
-        bool past = p.Stop <= now;                       // уже показан → TS-Export
+        bool past = p.Stop <= now;                       // already shown → TS export
         bool live = p.Start <= now && p.Stop > now;
         string title = $"{p.Title} ({c.Name}, {p.Start:ddd d MMM HH:mm})";
 
@@ -148,7 +148,7 @@ sealed partial class MainWindow : Window
     Job? RecordingOf(Channel c, Prog p) => store.Jobs.FirstOrDefault(j => j.Kind == "rec" && j.ChannelId == c.Id
         && j.Title.EndsWith($", {p.Start:ddd d MMM HH:mm})") && (j.State == "gepland" || j.State == "wacht" || j.State == "bezig"));
 
-    // перерисовать только текст строк; полный пересбор — только когда экран уже смотрят
+    // redraw only the row text; a full rebuild only when the page is on screen
     void JobsChanged(bool full)
     {
         // When neither page is on screen, nothing is drawn; ShowJobs rebuilds everything once the
@@ -243,15 +243,15 @@ sealed partial class MainWindow : Window
         Page(new ScrollViewer { Content = inner, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
     }
 
-    // откроет и downloads/, и opnames: файл лежит в одной из них
+    // opens files from both downloads/ and opnames: the file lies in one of them
     void PlayFile(Job j) => Open(new PlayItem(j.Title, j.File, j.Kind == "dl" ? j.Key : "",
         j.Kind == "dl" ? j.Type : "archive", j.Sid, j.Ep, j.Kind == "dl" ? store.Resume(j.Key) : 0));
 
     #endregion
 
-    #region гиды и синхронизация
+    #region Guides and sync
 
-    // TV-sync: портал знает только внутренние category_id, а ALLETIA-группы — по имени
+    // TV sync: the portal only knows internal category_id values, the ALLETIA groups go by name
     List<(string Cat, string Name)> GuideGroups(List<Category> cats)
     {
         // Categories with duplicate names keep the first id, because the ALLETIA groups are matched by
@@ -262,7 +262,7 @@ sealed partial class MainWindow : Window
         IEnumerable<(string Cat, string Name)> fresh = store.TvGroups.Count > 0
             ? store.TvGroups.Where(tg => byName.ContainsKey(tg.Id)).Select(tg => (byName[tg.Id], Icons.Dot(tg.Name)))
             : cats.Select(c => (c.Id, Icons.Dot(c.Name)));
-        // свое переименование лучше синхронного
+        // a local rename wins over the synced one
         fresh = fresh.Select(g => store.MyNames.TryGetValue("g:" + g.Cat, out var my)
             ? (g.Cat, my != "" ? my : Icons.Dot(cats.First(c => c.Id == g.Cat).Name)) : g);
         return Ordered(fresh.ToList(), g => g.Cat, store.GroupOrder);
@@ -273,7 +273,7 @@ sealed partial class MainWindow : Window
         var list = id == "@fav" ? all.Where(c => store.Favs.Contains(c.Key)).ToList()
             : id == "@all" ? all.ToList()
             : all.Where(c => c.Cat == id).ToList();
-        // свой порядок из приложения важнее общего
+        // the app's own order comes before the shared one
         return store.ChanOrder.TryGetValue(id, out var mine) ? Ordered(list, c => c.Key, mine)
             : TvName(id) is { } n && store.TvOrders.TryGetValue(n, out var theirs) ? Ordered(list, c => c.Key, theirs)
             : list;
@@ -286,7 +286,7 @@ sealed partial class MainWindow : Window
     /// </summary>
     async Task<bool> ToTv(string path, object body) => store.Key != "" && await tv.Send(path, body) == true;
 
-    // новый порядок групп уходит на ALLETIA-сервер
+    // the new group order goes to the ALLETIA server
     async void PushGroups()
     {
         // Groups without a known name are left out of what is sent.

@@ -8,7 +8,7 @@ using Forms = System.Windows.Forms;
 
 namespace Alletia;
 
-/// <summary>The player window.</summary>
+/// <summary>The main window's settings and feedback pages, and its start, tick and closing handlers.</summary>
 internal sealed partial class MainWindow : Window
 {
     /// <summary>Instellingen: left list, right panel.</summary>

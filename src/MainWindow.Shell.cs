@@ -42,7 +42,7 @@ sealed partial class MainWindow : Window
     int syncTicks;
     readonly DispatcherTimer jobTimer = new() { Interval = TimeSpan.FromSeconds(10) };
     Forms.NotifyIcon? tray;
-    readonly StackPanel panel = new();  // the repeat settings page's container
+    readonly StackPanel panel = new();  // ShowSettingsPanel's container
     const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
     bool quitting;                      // a real close, not one to the tray
 

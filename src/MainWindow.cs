@@ -328,7 +328,7 @@ sealed partial class MainWindow : Window
         stack.Children.Add(results);
         Page(stack);
         box.Focus();
-        // Captured before building the page; when set, the previous search text is restored into
+        // Set while Move re-shows this step (back/forward); then the previous search text goes into
         // the new box at the end.
         var wasMoving = moving;
         CancellationTokenSource cts = null;

@@ -56,7 +56,7 @@ internal static class Program
             return SelfTest.PlayerTest(app, "2312659");
         }
         // --playfile runs one exact local file through the player.
-        //   test.exe --playfile "C:\path\video.avi"
+        //   ALLETIA.exe --playfile "C:\path\video.avi"
         var file = args.SkipWhile(x => x != "--playfile").Skip(1).FirstOrDefault();
         // When --playfile is the last argument, file is null and startup falls through to the
         // normal main window.

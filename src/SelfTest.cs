@@ -302,8 +302,8 @@ internal static class SelfTest
 
     private static bool Poll(Func<bool> done, int seconds)
     {
-        // Checks first, then sleeps two seconds; the condition is tried at least once even with
-        // zero seconds.
+        // Checks first, then sleeps two seconds, until the time is up; with zero seconds the
+        // condition is never tried.
         for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(2000))
             if (done()) return true;
         return false;

@@ -30,7 +30,7 @@ internal sealed class Store
     public string Tv { get; set; } = "";
     public int Profile { get; set; }
     public long SyncSince { get; set; }
-    public string Key { get; set; } = "";          // last played
+    public string Key { get; set; } = "";          // TV pairing key
     public List<Playlist> Playlists { get; set; } = [];
     // Resume points keyed by item; the Position value carries where playback stopped,
     // the known length and a `ts` stamp so a newer copy wins in the merge.
@@ -74,7 +74,7 @@ internal sealed class Store
     public List<Job> Jobs { get; set; } = [];      // downloads
     public string DownloadDir { get; set; } = "";      // extra library dir
     public string PinHash { get; set; } = "";          // parental PIN hash
-    public bool ParentalOn { get; set; }               // unlocked-state flag
+    public bool ParentalOn { get; set; }               // parental control switched on
     public HashSet<string> Blocked { get; set; } = []; // lowercased adult categories
     public bool DlSubs { get; set; } = true;           // fetch external subtitle per download
     public string RecordDir { get; set; } = "";        // separate timeshift directory (empty = DownloadDir)
