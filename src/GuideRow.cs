@@ -95,7 +95,7 @@ sealed class GuideRow : FrameworkElement
         // Leaves a 2-pixel gap below each row.
         const double cell = H - 2;
 
-        var selected = Selected.Item1 == ch;
+        var selected = Selected.Ch == ch;
         var marked = Marked.Contains(ch.Key);
         // The column stops 2 pixels before Head, which leaves room for the divider drawn by the
         // ruler.
@@ -151,7 +151,7 @@ sealed class GuideRow : FrameworkElement
             var onAir = p.Start <= now && p.Stop > now;
             // Stopped programmes still in the archive get a mark so people see at a glance which ones they can still watch.
             var archived = p.Stop <= now && ch.ArchiveDays > 0 && p.Start >= now.AddDays(-ch.ArchiveDays);
-            var sel = selected && Selected.Item2 == p;
+            var sel = selected && Selected.Pr == p;
             var fill = sel ? R("Leisteen") : onAir ? R("CellNow") : R("Cell");
             // Past programmes that cannot be watched any more are greyed. Archived ones keep the
             // normal text colour.

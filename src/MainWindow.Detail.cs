@@ -82,15 +82,14 @@ sealed partial class MainWindow : Window
         backdrop.Children.Add(panel);
 
         // De knoppen staan op een eigen regel, niet tussen de informatie in.
-        var inRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 26, 0, 26) };
-        var buttons = inRow;
+        var buttons = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 26, 0, 26) };
         var bodyStack = Stack(backdrop, buttons);
 
         if (v.Type == "m")
         {
             var mark = store.Resume("m:" + v.Sid);
-            if (mark > 0) { Action("Hervatten " + Clock(mark), () => Play(v, null, false), true, "M8,5v14l11,-7z"); Action("Vanaf het begin", () => Play(v, null, true), false, null); }
-            else Action("Afspelen", () => Play(v, null, false), true, "M8,5v14l11,-7z");
+            if (mark > 0) { Action("Hervatten " + Clock(mark), () => Play(v, null, false), true, Icons.Play); Action("Vanaf het begin", () => Play(v, null, true), false, null); }
+            else Action("Afspelen", () => Play(v, null, false), true, Icons.Play);
         }
         else if (ep.Episodes.Count > 0)
         {
@@ -100,13 +99,13 @@ sealed partial class MainWindow : Window
             // Resumes at the last watched episode, or falls back to the first episode when there
             // is no match.
             var next = ep.Episodes.FirstOrDefault(e => "e:" + e.Id == last) ?? ep.Episodes[0];
-            Action((store.Resume("e:" + next.Id) > 0 ? "Hervatten" : "Afspelen") + $" S{next.Season} A{next.Num}", () => Play(v, next, false), true, "M8,5v14l11,-7z");
+            Action((store.Resume("e:" + next.Id) > 0 ? "Hervatten" : "Afspelen") + $" S{next.Season} A{next.Num}", () => Play(v, next, false), true, Icons.Play);
             bodyStack.Children.Add(Episodes(v, ep.Episodes, next.Season));
             // Play uses this list to find the next episode, so it must be set before anything can
             // be played from this page.
             episodes = ep.Episodes;
         }
-        if (v.Type == "m") Action("Downloaden", () => Save(v), false, "M12,4v11M7,10l5,5l5,-5M5,20h14");
+        if (v.Type == "m") Action("Downloaden", () => Save(v), false, Icons.Download);
         Action(store.MyList.Contains(v.Type + ":" + v.Sid) ? "✓ Mijn lijst" : "+ Mijn lijst", () =>
         {
             store.SetMyList(v.Type + ":" + v.Sid, !store.MyList.Contains(v.Type + ":" + v.Sid));

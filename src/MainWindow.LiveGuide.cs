@@ -26,13 +26,13 @@ sealed partial class MainWindow : Window
             // channel's archive window. With ArchiveDays 7, something that started 8 days ago is
             // no longer playable.
             bool archived = p != null && p.Stop <= now && c.ArchiveDays > 0 && p.Start >= now.AddDays(-c.ArchiveDays);
-            string label = Icons.Label(c.Name).Item2;
+            string label = Icons.Label(c.Name).Label;
             title!.Text = p?.Title ?? label;
             @when!.Text = p == null ? label : $"{label}  ·  {p.Start:ddd d MMM  HH:mm}–{p.Stop:HH:mm}  ·  {(int)(p.Stop - p.Start).TotalMinutes} min" + (archived ? "  ·  ● terugkijken" : "");
             desc!.Text = p?.Desc ?? "";
             buttons!.Children.Clear();
             bool later = p != null && p.Start > now;
-            var watch = Icons.With("M8,5v14l11,-7z", archived ? "Terugkijken" : "Kijk live");
+            var watch = Icons.With(Icons.Play, archived ? "Terugkijken" : "Kijk live");
             var view = new Button { Style = (Style)main!.FindResource("Primary"), Content = watch };
             // p! holds here because archived is only true when p is not null.
             view.Click += (_, _) => { if (archived) main!.PlayArchive(c, p!); else main!.PlayLive(c, shown); };
@@ -43,14 +43,14 @@ sealed partial class MainWindow : Window
                 buttons.Children.Add(rem);
             }
             bool fav = main!.store.Favs.Contains(c.Key);
-            var favbtn = new Button { Content = Icons.With("M12,3l2.8,5.7l6.2,0.9l-4.5,4.4l1.1,6.2l-5.6,-2.9l-5.6,2.9l1.1,-6.2l-4.5,-4.4l6.2,-0.9z", fav ? "Verwijderen uit favorieten" : "Toevoegen aan favorieten", fav) };
+            var favbtn = new Button { Content = Icons.With(Icons.Star, fav ? "Verwijderen uit favorieten" : "Toevoegen aan favorieten", fav) };
             favbtn.Click += (_, _) => { main!.store.SetFav(c.Key, !main.store.Favs.Contains(c.Key)); main.store.Save(); ShowDetails(c, p!); };
             buttons.Children.Add(favbtn);
             Prog? pr = p ?? main!.epg.Now(c);
             // The record button appears for anything still running or upcoming, and for ended
             // programmes that are within the archive window.
             if (pr != null && (pr.Stop > now || archived || (pr == p && c.ArchiveDays > 0 && pr.Start >= now.AddDays(-c.ArchiveDays)))) {
-                var rec = new Button { Content = Icons.With("M12,6.5a5.5,5.5 0 1,1 0,11a5.5,5.5 0 1,1 0,-11z", main.RecordingOf(c, pr) != null ? "Opname annuleren" : pr.Stop <= now ? "Opslaan" : "Opnemen", true, "Live") };
+                var rec = new Button { Content = Icons.With(Icons.Record, main.RecordingOf(c, pr) != null ? "Opname annuleren" : pr.Stop <= now ? "Opslaan" : "Opnemen", true, "Live") };
                 rec.ToolTip = pr.Stop <= now ? "Het hele programma via terugkijken opslaan (Opnames)" : "Opnemen naar deze pc (Opnames)";
                 rec.Click += (_, _) => { main.Record(c, pr, shown); ShowDetails(c, p!); };
                 buttons.Children.Add(rec);

@@ -140,7 +140,7 @@ sealed partial class MainWindow
         var target = l[Math.Clamp(to, 0, l.Count - 1)];
         // A drop below the first moved row means the move is downward, so the block goes after the
         // target. A drop above it means the block goes before the target.
-        var before = to > idx[0];
+        var after = to > idx[0];
         // Rows are removed from the highest index down, so the lower indices still in idx stay
         // valid.
         for (var i = idx.Count - 1; i >= 0; i--)
@@ -150,7 +150,7 @@ sealed partial class MainWindow
 
         // Where the target stood once the moved ones were lifted out, or where it is now if it was moved too,
         // in which case it falls back where the block was.
-        var at = moved.Contains(target) ? idx[0] : l.IndexOf(target) + (before ? 1 : 0);
+        var at = moved.Contains(target) ? idx[0] : l.IndexOf(target) + (after ? 1 : 0);
         // Example: with [A, B, C, D], from [0] and to 2, the target is C and the move is downward.
         // After A is lifted out the list is [B, C, D], C is at 1, so the block goes in at 2 and
         // the result is [B, C, A, D].
@@ -250,8 +250,7 @@ sealed partial class MainWindow
             pending = null;
             // Dragging something that is already selected moves the whole selection; dragging any other item picks it up alone.
             var all = chosen?.Invoke();
-            var set = all != null && all.Contains(item) ? all : [item];
-            dragging = set;
+            dragging = all != null && all.Contains(item) ? all : [item];
             var first = item;
             // The item is cleared before DoDragDrop, which runs until the drop. Mouse moves during
             // the drag then cannot start a second drag.
@@ -471,10 +470,10 @@ sealed partial class MainWindow
 
     static object? ItemAt(ItemsControl lb, object src)
     {
-        var deciding = src as DependencyObject;
+        var d = src as DependencyObject;
         // The item is returned only if the source sits inside one of the list's row containers.
         // Anything else gives null.
-        return deciding != null && ItemsControl.ContainerFromElement(lb, deciding) is { } c &&
+        return d != null && ItemsControl.ContainerFromElement(lb, d) is { } c &&
                lb.ItemContainerGenerator.ItemFromContainer(c) is { } it && it != DependencyProperty.UnsetValue
             ? it
             : null;

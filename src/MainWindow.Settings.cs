@@ -213,14 +213,14 @@ internal sealed partial class MainWindow : Window
                 panel.Children.Add(Check("Toon logo's", store.GuideLogos, v => { store.GuideLogos = v; store.Save(); }));
                 panel.Children.Add(Text("Kleur thema, zoals op de tv.", 15, "Steen", 24, double.PositiveInfinity));
                 Swatches("Achtergrond kleur", Theme.Backgrounds.Select(x => (x.Name, x.Cols[1])).ToArray(), store.Background,
-                    v => { store.Background = v; store.Save(); Theme.Apply(store); RefreshPage?.Invoke(); });
-                Swatches("Accent kleur", Theme.Accents, store.Accent, v => { store.Accent = v; store.Save(); Theme.Apply(store); RefreshPage?.Invoke(); });
-                Swatches("Selectie kleur", Theme.Selections, store.Selection, v => { store.Selection = v; store.Save(); Theme.Apply(store); RefreshPage?.Invoke(); });
+                    v => { store.Background = v; store.Save(); Theme.Apply(store); RefreshPage(); });
+                Swatches("Accent kleur", Theme.Accents, store.Accent, v => { store.Accent = v; store.Save(); Theme.Apply(store); RefreshPage(); });
+                Swatches("Selectie kleur", Theme.Selections, store.Selection, v => { store.Selection = v; store.Save(); Theme.Apply(store); RefreshPage(); });
                 panel.Children.Add(Button("Standaard ALLETIA kleuren", () =>
                 {
                     (store.Background, store.Accent, store.Selection) = (Theme.Backgrounds[0].Name, Theme.Accents[0].Name, Theme.Selections[0].Name);
                     store.Save();
-                    Theme.Apply(store); RefreshPage?.Invoke();
+                    Theme.Apply(store); RefreshPage();
                 }, false));
                 break;
             case "Overige":
@@ -317,7 +317,7 @@ internal sealed partial class MainWindow : Window
     }
 
     /// <summary>Shows the colour section again, so the ring moves and the new brushes are read.</summary>
-    Action RefreshPage => () => ShowSettings("Uiterlijk");
+    void RefreshPage() => ShowSettings("Uiterlijk");
 
     /// <summary>
     /// Fetches the playlist from the tv again when paired, drops the provider's cached lists and

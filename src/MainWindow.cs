@@ -203,7 +203,7 @@ sealed partial class MainWindow : Window
                 var list = await xt.Categories(type);
                 // Favourite categories are stored as "v", the type and ":" plus the id, and get a
                 // heart prefix.
-                foreach (var c in list) cats.Items.Add(store.Favs.Contains("v" + type + ":" + c.Id) ? "♥ " + c.Name : (object)c.Name);
+                foreach (var c in list) cats.Items.Add(store.Favs.Contains("v" + type + ":" + c.Id) ? "♥ " + c.Name : c.Name);
                 var n = store.Counts.TryGetValue("v" + type, out var v) ? v : 0;
                 cats.Items.Insert(0, "★ " + (type == "m"
                     ? (n == 0 ? "Mijn films" : $"Mijn films ({n})")

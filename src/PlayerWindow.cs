@@ -171,12 +171,12 @@ internal sealed class PlayerWindow : Window
             if (cast != null) _ = cast.Volume(e.NewValue / 100.0);
             else if (mpv != null && Math.Abs(mpv.GetNum("volume") - e.NewValue) > 0.5) mpv.Set("volume", ((int)e.NewValue).ToString(CultureInfo.InvariantCulture));
         };
-        Button bur = Glyph("\uE706");   // helderheid
-        bur.ToolTip = "Helderheid (klik: standaard)";
-        bur.Click += (_, _) => bright.Value = 0;
+        Button brightBtn = Glyph("\uE706");   // helderheid
+        brightBtn.ToolTip = "Helderheid (klik: standaard)";
+        brightBtn.Click += (_, _) => bright.Value = 0;
         bright.ToolTip = "Helderheid";
         bright.ValueChanged += (_, e) => mpv?.Set("brightness", ((int)e.NewValue).ToString(CultureInfo.InvariantCulture));
-        foreach (var button in new[] { mute, bur })
+        foreach (var button in new[] { mute, brightBtn })
         {
             button.MinWidth = 0; button.Padding = new(10, 8, 10, 8); button.Margin = new(14, 0, 6, 0);
         }
@@ -187,7 +187,7 @@ internal sealed class PlayerWindow : Window
         left.Children.Add(new StackPanel { Children = { title, sub, progress, next, labels } });
         head = left;
         StackPanel blends = new() { Orientation = Orientation.Horizontal };
-        blends.Children.Add(mute); blends.Children.Add(volume); blends.Children.Add(bur); blends.Children.Add(bright);
+        blends.Children.Add(mute); blends.Children.Add(volume); blends.Children.Add(brightBtn); blends.Children.Add(bright);
         sliders = blends;
         DockPanel.SetDock(sliders, Dock.Right);
         DockPanel below = new() { Margin = new(0, 10, 0, 0) };
@@ -591,7 +591,7 @@ internal sealed class PlayerWindow : Window
         if (started && store.AutoNext && Next != null && mpv.Get("eof-reached") == "yes")
         {
             SavePosition();
-            if (Next() is { } next) Load(next);
+            if (Next() is { } nextItem) Load(nextItem);
         }
         // De balk verdwijnt na vier seconden zonder beweging.
         GetCursorPos(out POINT cur);
@@ -665,8 +665,7 @@ internal sealed class PlayerWindow : Window
         // kanalen".
         if (ch > 0) list.Add(ch switch { 1 => "Mono", 2 => "Stereo", 6 => "5.1", 8 => "7.1", _ => ch + " kanalen" });
         // A sid of "no", empty or "auto" counts as no active subtitle.
-        if (mpv.Get("sid") is "no" or "" or "auto") { }
-        else list.Add("Ondertiteld");
+        if (mpv.Get("sid") is not ("no" or "" or "auto")) list.Add("Ondertiteld");
         return list;
     }
 

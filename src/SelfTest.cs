@@ -352,13 +352,13 @@ internal static class SelfTest
         epg.Load(x.EpgUrl, channels, channels.Max(c => c.ArchiveDays)).Wait();
         Console.WriteLine($"gids geladen in {sw.Elapsed.TotalSeconds:0.0} s, {channels.Count(c => epg.For(c).Count > 0)} zenders met programma's");
 
-        var el1 = channels.FirstOrDefault(c => c.Name.Contains("ZIGGO SPORT 4", StringComparison.OrdinalIgnoreCase));
-        Console.WriteLine("ZIGGO SPORT 4: " + (el1 != null ? $"terugkijken {el1.ArchiveDays} dagen, nu: {epg.Now(el1)?.Title}" : "niet gevonden"));
+        var sport = channels.FirstOrDefault(c => c.Name.Contains("ZIGGO SPORT 4", StringComparison.OrdinalIgnoreCase));
+        Console.WriteLine("ZIGGO SPORT 4: " + (sport != null ? $"terugkijken {sport.ArchiveDays} dagen, nu: {epg.Now(sport)?.Title}" : "niet gevonden"));
 
         var yesterday = DateTime.Now.Date.AddDays(-1).AddHours(20);
         // The named channel is tried first, then all channels, for a programme airing yesterday at
         // 20:00 with catch-up.
-        var aired = new[] { el1 }.Concat(channels)
+        var aired = new[] { sport }.Concat(channels)
             .Where(c => c != null && c.ArchiveDays > 0)
             .Select(c => (c, prog: epg.For(c).FirstOrDefault(p => p.Start <= yesterday && p.Stop > yesterday)))
             .FirstOrDefault(x => x.prog != null);
@@ -368,7 +368,7 @@ internal static class SelfTest
         link.Stop("").Wait();
 
         var fails = 0;
-        if (el1 != null) fails += Play("live " + el1.Name, x.LiveUrl(el1));
+        if (sport != null) fails += Play("live " + sport.Name, x.LiveUrl(sport));
         if (aired.prog != null) fails += Play($"terugkijken {aired.c.Name}: {aired.prog.Title} ({aired.prog.Start:ddd HH:mm})", x.ArchiveUrl(aired.c, aired.prog));
         else { Console.WriteLine("FOUT geen programma van gisteren met terugkijken gevonden"); fails++; }
         // Returns the number of failed plays, so 0 means both live and catch-up played.

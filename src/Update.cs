@@ -26,7 +26,7 @@ internal static class Update
     public static string FfmpegFile { get; } = Path.Combine(Data, "ffmpeg.exe");
     public static bool Installed => string.Equals(Path.GetDirectoryName(Exe), InstallDir, StringComparison.OrdinalIgnoreCase);
 
-    static bool mpv;
+    static bool mpvResolverSet;
     static readonly object gate = new();
     static Task? ffmpeg;
     static JsonObject? last;
@@ -37,8 +37,8 @@ internal static class Update
     /// </summary>
     public static void UseMpv()
     {
-        if (mpv) return;
-        mpv = true;
+        if (mpvResolverSet) return;
+        mpvResolverSet = true;
         try
         {
             // Mpv is in this same assembly.
