@@ -105,7 +105,7 @@ sealed partial class MainWindow : Window
             // be played from this page.
             episodes = ep.Episodes;
         }
-        if (v.Type == "m") Action("Downloaden", () => Save(v), false, Icons.Download);
+        if (v.Type == "m") Action("Downloaden", () => Download(v, null), false, Icons.Download);
         Action(store.MyList.Contains(v.Type + ":" + v.Sid) ? "✓ Mijn lijst" : "+ Mijn lijst", () =>
         {
             store.SetMyList(v.Type + ":" + v.Sid, !store.MyList.Contains(v.Type + ":" + v.Sid));
@@ -186,7 +186,7 @@ sealed partial class MainWindow : Window
                     Text(e.Plot, 12, "Steen", 2, 520),
                     Text((e.Length > 0 ? $"{e.Length} min" : "") + (fill > 0.97 ? "  ·  gezien" : fill > 0.02 ? "  ·  ▶ hervatten" : ""), 12, "Steen", 4, 520), bar);
                 ItemRow(() => Play(v, e, false), e.Image, store.Resume(key) > 0 ? Icons.Hervat : Icons.Play, info, null,
-                    "Deze aflevering bekijken", () => Save(v, e));
+                    "Deze aflevering bekijken", () => Download(v, e));
             }
         };
         // An unknown season gives IndexOf -1, so Max picks the first season. Setting the index

@@ -220,13 +220,13 @@ internal sealed partial class MainWindow : Window {
         /// Moving up targets one above the first selected row, moving down one below the last;
         /// out-of-range targets are rejected by the move methods.
         /// </summary>
-        public void GroupsUp() { var s = SelectedIndices(Groups); if (s.Count > 0) MoveGroups(s, s[0] - 1); }
+        public void GroupsUp() { var s = SelectedRows(Groups); if (s.Count > 0) MoveGroups(s, s[0] - 1); }
 
-        public void GroupsDown() { var s = SelectedIndices(Groups); if (s.Count > 0) MoveGroups(s, s[s.Count - 1] + 1); }
+        public void GroupsDown() { var s = SelectedRows(Groups); if (s.Count > 0) MoveGroups(s, s[s.Count - 1] + 1); }
 
-        public void ChannelsUp() { var s = SelectedIndices(Chans); if (s.Count > 0) MoveChannels(s, s[0] - 1); }
+        public void ChannelsUp() { var s = SelectedRows(Chans); if (s.Count > 0) MoveChannels(s, s[0] - 1); }
 
-        public void ChannelsDown() { var s = SelectedIndices(Chans); if (s.Count > 0) MoveChannels(s, s[s.Count - 1] + 1); }
+        public void ChannelsDown() { var s = SelectedRows(Chans); if (s.Count > 0) MoveChannels(s, s[s.Count - 1] + 1); }
 
         public void ResetAll() {
             if (MessageBox.Show("De volgorde van alle mappen en zenders terugzetten naar die van de tv en de provider?", "ALLETIA", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;

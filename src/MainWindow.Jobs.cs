@@ -457,7 +457,7 @@ sealed partial class MainWindow : Window
         var d = new LiveGuide { main = this, groups = groups, all = all };
         GuideRow.Selected = (null, null);
         GuideRow.Head = Math.Clamp(store.Widths.GetValueOrDefault("head", 250), 150, 520);
-        Ruler.Dragged = () => { SaveWidths(); Place(); };
+        Ruler.Dragged = () => { SaveWidths(); d.FitBar(); };
         groups.Items.Add(new ListBoxItem { Content = "Favorieten", Tag = "@fav" });
         groups.Items.Add(new ListBoxItem { Content = "Geschiedenis", Tag = "@hist" });
         groups.Items.Add(new ListBoxItem { Content = "Alle kanalen", Tag = "@all" });
@@ -499,13 +499,13 @@ sealed partial class MainWindow : Window
         rowStyle.Setters.Add(new Setter(FrameworkElement.FocusVisualStyleProperty, null));
         // The style replaces the ListBoxItem's own template with a bare presenter.
         rows.ItemContainerStyle = rowStyle; // anders kleurt elke zenderrij bij selecteren of focus opeens
-        bar.ValueChanged += (_, _) => Place();
-        rows.SizeChanged += (_, _) => Place();
+        bar.ValueChanged += (_, _) => d.FitBar();
+        rows.SizeChanged += (_, _) => d.FitBar();
         rows.PreviewMouseWheel += d.OnGuideWheel;
         d.title = title; d.when = when; d.desc = desc; d.buttons = buttons; d.bar = bar; d.rows = rows; d.groupList = groupList;
         groups.SelectionChanged += d.OnGroupSelected;
         GuideRow.HasReminder = HasReminder;
-        GuideRow.Pick = (c, p, full) => SelectRow(c, p, full);
+        GuideRow.Pick = (c, p, full) => d.PickProgram(c, p, full);
         GuideRow.Rename = (c, target) =>
         {
             d.EditChannelName(c, target);
@@ -525,7 +525,7 @@ sealed partial class MainWindow : Window
         Draggable(rows, (picked, to) =>
         {
             d.MoveChannels(picked, to);
-            Place();
+            d.FitBar();
         }, d.InHeader, d.MarkedChannels,
             d.SelectOnly);
         Draggable(groups, (picked, to) =>
@@ -571,10 +571,8 @@ sealed partial class MainWindow : Window
         groups.SelectedIndex = store.Favs.Count > 0 ? 0 : store.History.Count > 0 ? 1 : 3;
         rows.Loaded += (_, _) => ShowHour();
 
-        // Names the guide page uses for the LiveGuide handlers.
-        void Place() => d.FitBar();
+        // Helpers the guide page's handlers call.
         void SaveWidths() { store.Widths["head"] = GuideRow.Head; store.Save(); }
-        void SelectRow(Channel c, Prog p, bool full) => d.PickProgram(c, p, full);
         // The first draw and "Spring naar nu" put now at a third of the visible width.
         void ShowHour() { d.FitBar(); d.ScrollTo((DateTime.Now - GuideRow.From).TotalMinutes * GuideRow.Px - bar.ViewportSize * 0.35); rows.Focus(); }
     }

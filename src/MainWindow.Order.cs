@@ -54,7 +54,7 @@ sealed partial class MainWindow
         // The stamp is set before the fetch, so a failed fetch also waits a full minute before the
         // next try.
         lastTvFetch = DateTime.Now;
-        var before = LineupStamp();
+        var before = OrderJson();
         try
         {
             await tv.Fetch();
@@ -65,7 +65,7 @@ sealed partial class MainWindow
         catch (Exception) { return; }
         // The TV page is redrawn only when the lineup really changed and that page is the one on
         // screen.
-        if (LineupStamp() != before && activePage == "TV")
+        if (OrderJson() != before && activePage == "TV")
         {
             ShowLive();
         }
@@ -716,7 +716,7 @@ sealed partial class MainWindow
             foreach (var v in items)
             {
                 body.Children.Add(Row($"{v.Name}{(v.Year is { } y ? $" ({y})" : "")}", "",
-                    () => { Status("Even geduld, " + v.Name); ShowWatch(v); }, tight: true));
+                    () => { Status("Even geduld, " + v.Name); ShowDetail(v); }, tight: true));
             }
         }
         Part("Films", vod.Where(v => v.Type == "m").ToList());
@@ -727,7 +727,7 @@ sealed partial class MainWindow
             foreach (var c in chans)
             {
                 var p = epg.Now(c);
-                body.Children.Add(Row((c.Num > 0 ? c.Num + "   " : "") + c.Name, p != null ? $"{p.Start:HH:mm}  {p.Title}" : "", () => Open(c), tight: true));
+                body.Children.Add(Row((c.Num > 0 ? c.Num + "   " : "") + c.Name, p != null ? $"{p.Start:HH:mm}  {p.Title}" : "", () => PlayLive(c, [c]), tight: true));
             }
         }
         if (shows.Count > 0)
@@ -744,7 +744,7 @@ sealed partial class MainWindow
                 body.Children.Add(Row(p.Title, $"{c.Name}  ·  {p.Start:ddd d MMM HH:mm}  ·  {lede}",
                     () =>
                     {
-                        if (live) { Open(c); }
+                        if (live) { PlayLive(c, [c]); }
                         else if (past) { if (c.ArchiveDays > 0) { PlayArchive(c, p); } else { Status("Niet terug te kijken."); } }
                         else { ToggleReminder(c, p); ShowSearchAgain(q); }
                     }, tight: true));

@@ -149,7 +149,7 @@ sealed partial class MainWindow : Window
         && j.Title.EndsWith($", {p.Start:ddd d MMM HH:mm})") && (j.State == "gepland" || j.State == "wacht" || j.State == "bezig"));
 
     // redraw only the row text; a full rebuild only when the page is on screen
-    void JobsChanged(bool full)
+    void JobsChanged(bool full = false)
     {
         // When neither page is on screen, nothing is drawn; ShowJobs rebuilds everything once the
         // page is opened.

@@ -332,19 +332,4 @@ sealed partial class MainWindow : Window
         catNames = cats.ToDictionary(c => c.Id, c => c.Name);
         return cats;
     }
-
-    // ---------------- the same jobs under the names some callers use ----------------
-
-    void ShowWatch(VodItem v) => ShowDetail(v);
-
-    string LineupStamp() => OrderJson();
-
-    static List<int> SelectedIndices(ListBox lb) => SelectedRows(lb);
-
-    void Save(VodItem v, Episode? e = null) => Download(v, e);
-
-    // A live play from search gets a one-channel list, as SearchHit.Open does.
-    void Open(Channel c) => PlayLive(c, [c]);
-
-    void JobsChanged() => JobsChanged(false);
 }
